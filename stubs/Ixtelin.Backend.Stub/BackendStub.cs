@@ -1,0 +1,94 @@
+// Stand-in for the vendor's servers (analytics, discovery, catalogue, ratings, device info,
+// detect manager, downloads, big data). It answers from its data folder and keeps what it
+// receives, so tests can read it back. Bound to 127.0.0.1 only.
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+
+namespace Ixtelin.Backend.Stub
+{
+    public record ReceivedRecord(string Path, JsonNode Body);
+
+    public sealed class BackendStub : IAsyncDisposable
+    {
+        private readonly WebApplication _app;
+
+        private BackendStub(WebApplication app, string dataFolder)
+        {
+            _app = app;
+            DataFolder = dataFolder;
+        }
+
+        public string DataFolder { get; }
+
+        public string BaseUrl => _app.Urls.First();
+
+        /// <summary>
+        /// Every analytics request that was accepted, in arrival order.
+        /// </summary>
+        public ConcurrentQueue<ReceivedRecord> Received { get; } = new ConcurrentQueue<ReceivedRecord>();
+
+        /// <summary>
+        /// Starts the stub; the default URL takes a free port on 127.0.0.1.
+        /// </summary>
+        public static async Task<BackendStub> StartAsync(string dataFolder, string url = "http://127.0.0.1:0")
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls(url);
+            builder.Logging.ClearProviders();
+            var app = builder.Build();
+            var stub = new BackendStub(app, dataFolder);
+            stub.MapAnalytics();
+            await app.StartAsync();
+            return stub;
+        }
+
+        public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
+        public async ValueTask DisposeAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+
+        private void MapAnalytics()
+        {
+            // A body without the field the server needs is a bad request; a report without a
+            // title is refused with a server error code in a success answer.
+            _app.MapPost("/api/v1/events/launch", async (HttpRequest request) =>
+            {
+                var body = await ReadBodyAsync(request);
+                if (body?["type"] == null)
+                    return Results.BadRequest("type is required");
+                return Accept(request, body);
+            });
+            _app.MapPost("/api/v1/events/keepalive", async (HttpRequest request) => Accept(request, await ReadBodyAsync(request)));
+            _app.MapPost("/api/v1/diagnostics", async (HttpRequest request) =>
+            {
+                var body = await ReadBodyAsync(request);
+                if (body?["source"] == null)
+                    return Results.BadRequest("source is required");
+                if (string.IsNullOrEmpty((string?)body["title"]))
+                    return Results.Json(new { code = 4001, message = "title is required" });
+                return Accept(request, body);
+            });
+        }
+
+        private IResult Accept(HttpRequest request, JsonNode? body)
+        {
+            Received.Enqueue(new ReceivedRecord(request.Path, body ?? new JsonObject()));
+            return Results.Json(new { code = 0, message = "ok" });
+        }
+
+        private static async Task<JsonNode?> ReadBodyAsync(HttpRequest request)
+        {
+            try
+            {
+                return await JsonNode.ParseAsync(request.Body);
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return null;
+            }
+        }
+    }
+}
