@@ -67,7 +67,7 @@ namespace Ixtelin.Installer.Core
         /// The ten placeholders are positional. Arguments must be passed in this order: root,
         /// release, tag, os, osver, arch, mfr, model, sku, language.
         /// </summary>
-        public static readonly string ManifestUrl = "{0}/api/v1/releases/{1}/tags/{2}/products?os={3}&osver={4}&arch={5}&mfr={6}&model={7}0&sku={8}&l={9}";
+        public static readonly string ManifestUrl = "{0}/api/v1/releases/{1}/tags/{2}/products?os={3}&osver={4}&arch={5}&mfr={6}&model={7}&sku={8}&l={9}";
 
         public static readonly string IxtelinAppStatUrl = "https://bespoke-analytics.vendorapi.example/api/v1/lwi/app-rating-statistics";
         /// <summary>

@@ -38,6 +38,7 @@ namespace Ixtelin.Backend.Stub
             var app = builder.Build();
             var stub = new BackendStub(app, dataFolder);
             stub.MapAnalytics();
+            stub.MapCatalogue();
             await app.StartAsync();
             return stub;
         }
@@ -71,6 +72,51 @@ namespace Ixtelin.Backend.Stub
                     return Results.Json(new { code = 4001, message = "title is required" });
                 return Accept(request, body);
             });
+        }
+
+        private void MapCatalogue()
+        {
+            // Discovery answers every endpoint; the client picks one by name.
+            _app.MapGet("/api/v1/endpoints", () => DataJson("endpoints.json"));
+            // The products of a release: only a hash with a data file answers.
+            _app.MapGet("/api/v1/releases/{hash}/tags/{name}/products", (string hash) => DataJson(Path.Combine("releases", Path.GetFileName(hash) + ".json")));
+            _app.MapGet("/api/v1/lwi/app-rating-statistics", () => DataJson("ratings.json"));
+            _app.MapGet("/api/v1/devices/{pid}/info", (uint pid, uint eid, uint lid) =>
+            {
+                var devices = ReadDataJson("devices.json")?["data"]?["items"]?.AsArray();
+                var match = devices?.FirstOrDefault(d => (uint?)d?["device_id"] == pid && (uint?)d?["edition_id"] == eid && (uint?)d?["layout_id"] == lid);
+                if (match == null)
+                    return Results.NotFound();
+                return Results.Json(new { data = new { items = new[] { match.DeepClone() } } });
+            });
+            // Everything else is a file of the data folder: the detect manager's manifest and zip,
+            // installers and images. Ranges are served, so a download can go on where it stopped.
+            _app.MapGet("/{**path}", (string path) =>
+            {
+                var file = Path.GetFullPath(Path.Combine(DataFolder, path));
+                if (!file.StartsWith(Path.GetFullPath(DataFolder)) || !File.Exists(file))
+                    return Results.NotFound();
+                if (Path.GetExtension(file) == ".json")
+                    return DataJson(path);
+                return Results.File(file, "application/octet-stream", enableRangeProcessing: true);
+            });
+        }
+
+        /// <summary>
+        /// A data file as JSON, with "{base}" standing for this stub's URL.
+        /// </summary>
+        private IResult DataJson(string relativePath)
+        {
+            var node = ReadDataJson(relativePath);
+            return node == null ? Results.NotFound() : Results.Content(node.ToJsonString(), "application/json");
+        }
+
+        private JsonNode? ReadDataJson(string relativePath)
+        {
+            var file = Path.Combine(DataFolder, relativePath);
+            if (!File.Exists(file))
+                return null;
+            return JsonNode.Parse(File.ReadAllText(file).Replace("{base}", BaseUrl));
         }
 
         private IResult Accept(HttpRequest request, JsonNode? body)

@@ -169,8 +169,8 @@ namespace Ixtelin.Installer.Core.Downloader
             {
                 _logger.LogCritical(ex, "Try to load the manifest from local cache failed.");
                 // httpEx is always null on this path, because web failures rethrow before reaching
-                // here.
-                throw new AggregateException("Both retrieving the manifest from server and loading the manifest from local cache failed.", httpEx, ex);
+                // here; AggregateException refuses a null inner exception, so only set ones go in.
+                throw new AggregateException("Both retrieving the manifest from server and loading the manifest from local cache failed.", new[] { httpEx, ex }.Where(e => e != null));
             }
         }
 

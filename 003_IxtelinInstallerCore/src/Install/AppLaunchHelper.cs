@@ -279,7 +279,7 @@ namespace Ixtelin.Installer.Core.Install
                             // Targets the interactive window station and desktop, so the new
                             // window appears on the user's screen rather than on the service
                             // desktop.
-                            startupInfo.lpDesktop = (char*)Marshal.StringToHGlobalAnsi(@"winsta0\default").ToPointer();
+                            startupInfo.lpDesktop = (char*)Marshal.StringToHGlobalUni(@"winsta0\default").ToPointer();
                             if (isHiddenWindow)
                             {
                                 startupInfo.dwFlags = Kernel32.StartupInfoFlags.STARTF_USESHOWWINDOW;
