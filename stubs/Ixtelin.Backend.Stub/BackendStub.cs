@@ -8,6 +8,8 @@ namespace Ixtelin.Backend.Stub
 {
     public record ReceivedRecord(string Path, JsonNode Body);
 
+    public record KinesisRecord(string StreamName, string PartitionKey, JsonNode Data);
+
     public sealed class BackendStub : IAsyncDisposable
     {
         private readonly WebApplication _app;
@@ -28,6 +30,11 @@ namespace Ixtelin.Backend.Stub
         public ConcurrentQueue<ReceivedRecord> Received { get; } = new ConcurrentQueue<ReceivedRecord>();
 
         /// <summary>
+        /// Every record put on a Kinesis stream, its data decoded as JSON.
+        /// </summary>
+        public ConcurrentQueue<KinesisRecord> KinesisRecords { get; } = new ConcurrentQueue<KinesisRecord>();
+
+        /// <summary>
         /// Starts the stub; the default URL takes a free port on 127.0.0.1.
         /// </summary>
         public static async Task<BackendStub> StartAsync(string dataFolder, string url = "http://127.0.0.1:0")
@@ -38,6 +45,7 @@ namespace Ixtelin.Backend.Stub
             var app = builder.Build();
             var stub = new BackendStub(app, dataFolder);
             stub.MapAnalytics();
+            stub.MapKinesis();
             stub.MapCatalogue();
             await app.StartAsync();
             return stub;
@@ -71,6 +79,23 @@ namespace Ixtelin.Backend.Stub
                 if (string.IsNullOrEmpty((string?)body["title"]))
                     return Results.Json(new { code = 4001, message = "title is required" });
                 return Accept(request, body);
+            });
+        }
+
+        /// <summary>
+        /// Kinesis PutRecord in the JSON 1.1 wire format the AWS SDK uses: the operation in the
+        /// X-Amz-Target header, the data base64 in the body.
+        /// </summary>
+        private void MapKinesis()
+        {
+            _app.MapPost("/", async (HttpRequest request) =>
+            {
+                var body = await ReadBodyAsync(request);
+                if (request.Headers["X-Amz-Target"] != "Kinesis_20131202.PutRecord" || body?["StreamName"] == null || body["Data"] == null)
+                    return Results.Json(new { __type = "InvalidArgumentException", message = "PutRecord with StreamName and Data expected" }, statusCode: 400, contentType: "application/x-amz-json-1.1");
+                var data = JsonNode.Parse(Convert.FromBase64String((string)body["Data"]!));
+                KinesisRecords.Enqueue(new KinesisRecord((string)body["StreamName"]!, (string?)body["PartitionKey"] ?? string.Empty, data!));
+                return Results.Json(new { SequenceNumber = KinesisRecords.Count.ToString(), ShardId = "shardId-000000000000" }, contentType: "application/x-amz-json-1.1");
             });
         }
 

@@ -23,7 +23,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Ixtelin.Installer.UI.Settings;
 using Ixtelin.Installer.UI.View;
-using static Ixtelin.Installer.Core.Bigdata.IxtelinData;
+using Ixtelin.Installer.Core.Bigdata.IxtelinData;
 
 namespace Ixtelin.Installer.UI.ViewModel
 {

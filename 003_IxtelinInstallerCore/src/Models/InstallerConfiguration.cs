@@ -19,6 +19,22 @@ namespace Ixtelin.Installer.Core.Models
         public string DiscoveryEndpointHash { get; set; } = string.Empty;
 
         /// <summary>
+        /// The big-data Kinesis stream; unset, no event is sent.
+        /// </summary>
+        public string BigDataStreamName { get; set; } = string.Empty;
+
+        public string BigDataRegion { get; set; } = string.Empty;
+
+        public string BigDataAccessKey { get; set; } = string.Empty;
+
+        public string BigDataSecretKey { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Optional: a Kinesis endpoint other than the region's.
+        /// </summary>
+        public string BigDataServiceUrl { get; set; } = string.Empty;
+
+        /// <summary>
         /// Reads the installer folder's file, else the one beside the app.
         /// </summary>
         public static InstallerConfiguration Load()
