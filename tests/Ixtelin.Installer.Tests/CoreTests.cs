@@ -178,8 +178,27 @@ namespace Ixtelin.Installer.Tests
     }
 
     /// <summary>
-    /// The detect manager's core file lies beside the test host, so these run one at a time.
+    /// The detect manager's core file lies beside the test host (there the stand-in detect
+    /// manager), so the tests that replace it run one at a time and put it back.
     /// </summary>
+    [CollectionDefinition("DetectManager")]
+    public class DetectManagerCollection
+    {
+        public static void SetAsideCoreFile()
+        {
+            if (File.Exists(Config.DetectManagerCoreFile))
+                File.Move(Config.DetectManagerCoreFile, Config.DetectManagerCoreFile + ".aside", true);
+        }
+
+        public static void RestoreCoreFile()
+        {
+            File.Delete(Config.DetectManagerCoreFile);
+            if (File.Exists(Config.DetectManagerCoreFile + ".aside"))
+                File.Move(Config.DetectManagerCoreFile + ".aside", Config.DetectManagerCoreFile, true);
+        }
+    }
+
+    [Collection("DetectManager")]
     public class DetectManagerDownloaderTests : IAsyncLifetime
     {
         private BackendStub _stub;
@@ -189,11 +208,12 @@ namespace Ixtelin.Installer.Tests
         public async Task InitializeAsync()
         {
             _stub = await TestEnvironment.StartStubAsync(out _dataFolder);
+            DetectManagerCollection.SetAsideCoreFile();
         }
 
         public async Task DisposeAsync()
         {
-            File.Delete(Config.DetectManagerCoreFile);
+            DetectManagerCollection.RestoreCoreFile();
             await _stub.DisposeAsync();
         }
 
