@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Ixtelin.Backend.Stub;
 
@@ -16,21 +17,81 @@ namespace Ixtelin.Installer.Tests
             _stub = new Uri(stubUrl);
         }
 
-        public HttpClient CreateClient(string name) => new HttpClient(new RedirectHandler(_stub));
+        /// <summary>
+        /// When set, a response body comes a few bytes at a time with this wait before each read,
+        /// so a download can be caught halfway.
+        /// </summary>
+        public TimeSpan ReadDelay { get; set; }
+
+        /// <summary>
+        /// Each request's path and Range header, in order.
+        /// </summary>
+        public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
+
+        public HttpClient CreateClient(string name) => new HttpClient(new RedirectHandler(this));
 
         private sealed class RedirectHandler : DelegatingHandler
         {
-            private readonly Uri _stub;
+            private readonly StubHttpClientFactory _factory;
 
-            public RedirectHandler(Uri stub) : base(new HttpClientHandler())
+            public RedirectHandler(StubHttpClientFactory factory) : base(new HttpClientHandler())
             {
-                _stub = stub;
+                _factory = factory;
             }
 
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = _stub.Scheme, Host = _stub.Host, Port = _stub.Port }.Uri;
-                return base.SendAsync(request, cancellationToken);
+                var stub = _factory._stub;
+                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = stub.Scheme, Host = stub.Host, Port = stub.Port }.Uri;
+                _factory.Requests.Enqueue($"{request.RequestUri.AbsolutePath} {request.Headers.Range}".Trim());
+                var response = await base.SendAsync(request, cancellationToken);
+                if (_factory.ReadDelay > TimeSpan.Zero)
+                {
+                    var content = new StreamContent(new SlowStream(await response.Content.ReadAsStreamAsync(cancellationToken), _factory.ReadDelay));
+                    foreach (var header in response.Content.Headers)
+                        content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    response.Content = content;
+                }
+                return response;
+            }
+        }
+
+        private sealed class SlowStream : Stream
+        {
+            private readonly Stream _inner;
+            private readonly TimeSpan _delay;
+
+            public SlowStream(Stream inner, TimeSpan delay)
+            {
+                _inner = inner;
+                _delay = delay;
+            }
+
+            public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+            {
+                await Task.Delay(_delay, cancellationToken);
+                return await _inner.ReadAsync(buffer[..Math.Min(8, buffer.Length)], cancellationToken);
+            }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+            public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    _inner.Dispose();
+                base.Dispose(disposing);
             }
         }
     }

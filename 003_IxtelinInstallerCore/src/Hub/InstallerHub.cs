@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using Ixtelin.Analytics;
 using Ixtelin.Installer.Core;
@@ -7,6 +10,7 @@ using Ixtelin.Installer.Core.Downloader;
 using Ixtelin.Installer.Core.Events;
 using Ixtelin.Installer.Core.Install;
 using Ixtelin.Installer.Core.Models;
+using Ixtelin.Installer.Core.Models.ServerManifest;
 using Microsoft.Extensions.Logging;
 
 namespace Ixtelin.Installer.Hub
@@ -26,6 +30,7 @@ namespace Ixtelin.Installer.Hub
         private readonly ILogger _logger;
         private readonly IxtelinAnalytics _analytics;
         private readonly string _downloadFolder;
+        private readonly IHttpClientFactory _httpClientFactory;
         private readonly ManifestDownloader _manifestDownloader;
         private readonly IxtelinAppLogoDownloader _logoDownloader;
         private readonly IxtelinAppToastLogoDownloader _toastLogoDownloader;
@@ -41,6 +46,7 @@ namespace Ixtelin.Installer.Hub
             _logger = logger;
             _analytics = analytics;
             _downloadFolder = downloadFolder;
+            _httpClientFactory = httpClientFactory;
             var statDataDownloader = new IxtelinAppStatDataDownloader(httpClientFactory, logger);
             _manifestDownloader = new ManifestDownloader(configuration, httpClientFactory, statDataDownloader, cacheFolder, logger);
             _logoDownloader = new IxtelinAppLogoDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "logo"));
@@ -219,21 +225,11 @@ namespace Ixtelin.Installer.Hub
 
         #endregion
 
-        #region Installed and installing apps
+        #region Installed apps
 
         public List<IxtelinLocalApp> GetInstalledApps()
         {
             return InstalledRegistry.GetApps();
-        }
-
-        public List<IxtelinLocalApp> GetInstallingApps()
-        {
-            return new List<IxtelinLocalApp>();
-        }
-
-        public List<IxtelinLocalApp> GetWaitingApps()
-        {
-            return new List<IxtelinLocalApp>();
         }
 
         #endregion
@@ -303,49 +299,518 @@ namespace Ixtelin.Installer.Hub
 
         #region Install
 
+        /// <summary>
+        /// One queued pass: an install, update or repair of a catalogue app, or an uninstall of an
+        /// installed one.
+        /// </summary>
+        private class InstallJob
+        {
+            public AppInstallItem Item;
+            public bool IsUninstall;
+            public bool IsChecksumOnly;
+            /// <summary>
+            /// Set once its entry into the queue has been announced; the runner takes only these.
+            /// </summary>
+            public bool IsAnnounced;
+            public volatile bool IsPaused;
+            public volatile bool IsCancelled;
+            public InstallStatus StatusBeforePause;
+            public volatile TaskCompletionSource Resumed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        private readonly object _queueLock = new object();
+        private readonly List<InstallJob> _jobs = new List<InstallJob>();
+        private InstallJob _currentJob;
+        private Task _queueRunner;
+
         public Task InstallAsync(string appInternalName, bool isChecksumOnly = false, string epName = null, string epHash = null, bool isStaging = false)
         {
-            throw new NotSupportedException();
+            return EnqueueAsync(appInternalName, InstallOverrideTypes.Install, isChecksumOnly, epName, epHash, isStaging);
         }
 
         public Task UpdateAsync(string appInternalName)
         {
-            throw new NotSupportedException();
+            return EnqueueAsync(appInternalName, InstallOverrideTypes.Update, false);
         }
 
+        /// <summary>
+        /// Offline, only a complete cached installer is used.
+        /// </summary>
         public Task RepairAsync(string appInternalName, bool isOfflineMode)
         {
-            throw new NotSupportedException();
+            return EnqueueAsync(appInternalName, InstallOverrideTypes.Repair, isOfflineMode);
         }
 
+        /// <summary>
+        /// Queues the uninstall of an installed app; the uninstaller needs no catalogue, so it
+        /// runs offline as well.
+        /// </summary>
         public void Uninstall(string appInternalName, bool isOfflineMode)
         {
-            throw new NotSupportedException();
+            var localApp = InstalledRegistry.GetApp(appInternalName);
+            if (localApp == null)
+            {
+                _logger.LogWarning($"Uninstall {appInternalName}: not installed.");
+                return;
+            }
+            Enqueue(new InstallJob() { Item = new AppInstallItem(FindServerApp(appInternalName), localApp, InstallOverrideTypes.Install), IsUninstall = true }, InstallStatus.WaitingForUninstalling);
         }
 
+        public List<IxtelinLocalApp> GetInstallingApps()
+        {
+            lock (_queueLock)
+            {
+                return _jobs.Select(x => x.Item.LocalApp).ToList();
+            }
+        }
+
+        public List<IxtelinLocalApp> GetWaitingApps()
+        {
+            lock (_queueLock)
+            {
+                return _jobs.Where(x => x != _currentJob).Select(x => x.Item.LocalApp).ToList();
+            }
+        }
+
+        /// <summary>
+        /// A download stops where it is and goes on from there on Resume; a pass waiting its turn,
+        /// or waiting to run its installer, holds there. A running installer cannot be paused.
+        /// </summary>
         public void Pause(string appInternalName)
         {
-            throw new NotSupportedException();
+            var job = FindJob(appInternalName);
+            var status = job?.Item.InstallStatus ?? InstallStatus.None;
+            if (job == null || job.IsPaused || job.IsUninstall || !(status.IsWaitForDownload() || status.IsDownloading() || status.IsWaitForInstall()))
+            {
+                return;
+            }
+            job.StatusBeforePause = status;
+            job.IsPaused = true;
+            job.Item.TryCancel();
+            SetStatus(job, status.IsWaitForInstall() ? InstallStatus.InstallPaused : InstallStatus.DownloadPaused);
         }
 
         public void Resume(string appInternalName)
         {
-            throw new NotSupportedException();
+            var job = FindJob(appInternalName);
+            if (job == null || !job.IsPaused)
+            {
+                return;
+            }
+            job.IsPaused = false;
+            job.Item.ResetCancelToken();
+            SetStatus(job, job.StatusBeforePause.IsDownloading() ? InstallStatus.Resuming : job.StatusBeforePause);
+            var resumed = job.Resumed;
+            job.Resumed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            resumed.TrySetResult();
         }
 
+        /// <summary>
+        /// A waiting pass leaves the queue at once; the current one stops at its next step. A
+        /// running installer or uninstaller is not stopped.
+        /// </summary>
         public void Cancel(string appInternalName)
         {
-            throw new NotSupportedException();
+            var job = FindJob(appInternalName);
+            if (job == null || job.IsCancelled || job.Item.InstallStatus == InstallStatus.Installing || job.Item.InstallStatus == InstallStatus.Uninstalling)
+            {
+                return;
+            }
+            job.IsCancelled = true;
+            job.Item.TryCancel();
+            bool isWaiting;
+            lock (_queueLock)
+            {
+                isWaiting = job != _currentJob && _jobs.Remove(job);
+            }
+            if (isWaiting)
+            {
+                LeaveQueue(job, InstallStatus.None);
+                return;
+            }
+            SetStatus(job, InstallStatus.Cancelling);
+            job.Resumed.TrySetResult();
         }
 
+        /// <summary>
+        /// Starts the primary module's launcher for the signed-in user, elevated only when the
+        /// module asks for it.
+        /// </summary>
         public void Launch(string appInternalName)
         {
-            throw new NotSupportedException();
+            var app = InstalledRegistry.GetApp(appInternalName);
+            var module = app?.PrimaryModule;
+            if (module == null || string.IsNullOrEmpty(module.LauncherPath))
+            {
+                throw new InvalidOperationException($"{appInternalName} has no launcher.");
+            }
+
+            if (module.LaunchRequireAdmin)
+            {
+                AppLaunchHelper.StartProcessOnOsLoginUser(module.LauncherPath, module.LaunchArgs);
+            }
+            else
+            {
+                AppLaunchHelper.StartProcessOnOsLoginUserWithoutElevated(module.LauncherPath, module.LaunchArgs);
+            }
+            AppLaunched?.Invoke(this, new AppLaunchedArgs(app));
         }
 
         public void Reboot()
         {
-            throw new NotSupportedException();
+            Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
+        }
+
+        private async Task EnqueueAsync(string appInternalName, InstallOverrideTypes overrideType, bool isChecksumOnly, string epName = null, string epHash = null, bool isStaging = false)
+        {
+            var serverApp = FindServerApp(appInternalName);
+            if (serverApp == null)
+            {
+                var apps = await _manifestDownloader.GetServerAppsAsync(_analytics, isChecksumOnly, epName, epHash, isStaging).ConfigureAwait(false);
+                serverApp = apps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new InvalidOperationException($"{appInternalName} is not in the catalogue.");
+            }
+
+            var status = overrideType switch
+            {
+                InstallOverrideTypes.Update => InstallStatus.WaitingForUpdating,
+                InstallOverrideTypes.Repair => InstallStatus.WaitingForRepairing,
+                _ => InstallStatus.Queued
+            };
+            Enqueue(new InstallJob() { Item = new AppInstallItem(serverApp, serverApp.CreateLocalApp(), overrideType), IsChecksumOnly = isChecksumOnly }, status);
+        }
+
+        private void Enqueue(InstallJob job, InstallStatus status)
+        {
+            job.Item.InstallStatus = status;
+            job.Item.InstallerErrorCode = InstallerErrorCodes.None;
+            lock (_queueLock)
+            {
+                if (_jobs.Any(x => string.Equals(x.Item.AppIneternalName, job.Item.AppIneternalName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    _logger.LogInformation($"{job.Item.AppIneternalName} is already queued.");
+                    job.Item.Dispose();
+                    return;
+                }
+                _jobs.Add(job);
+            }
+            InstallingAppAdded?.Invoke(this, new InstallingAppAddedArgs(job.Item.LocalApp));
+            SetStatus(job, status);
+            lock (_queueLock)
+            {
+                job.IsAnnounced = true;
+                _queueRunner ??= Task.Run(RunQueueAsync);
+            }
+        }
+
+        /// <summary>
+        /// Runs the queued passes one at a time, in order.
+        /// </summary>
+        private async Task RunQueueAsync()
+        {
+            while (true)
+            {
+                InstallJob job;
+                lock (_queueLock)
+                {
+                    job = _jobs.FirstOrDefault(x => x.IsAnnounced);
+                    _currentJob = job;
+                    if (job == null)
+                    {
+                        _queueRunner = null;
+                        return;
+                    }
+                }
+
+                InstallStatus endStatus;
+                try
+                {
+                    endStatus = job.IsUninstall ? await RunUninstallAsync(job).ConfigureAwait(false) : await RunInstallAsync(job).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (job.IsCancelled)
+                {
+                    endStatus = InstallStatus.None;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError($"{job.Item} failed: {ex}");
+                    job.Item.InstallerErrorCode = InstallerErrorCodes.UnknownError;
+                    endStatus = job.Item.InstallStatus.IsDownloading() || job.Item.InstallStatus.IsWaitForDownload() ? InstallStatus.DownloadFailed : InstallStatus.InstallFailed;
+                }
+
+                lock (_queueLock)
+                {
+                    _jobs.Remove(job);
+                    _currentJob = null;
+                }
+                LeaveQueue(job, endStatus);
+            }
+        }
+
+        private void LeaveQueue(InstallJob job, InstallStatus endStatus)
+        {
+            if (job.Item.InstallStatus != endStatus)
+            {
+                SetStatus(job, endStatus);
+            }
+            InstallingAppRemoved?.Invoke(this, new InstallingAppRemovedArgs(job.Item.LocalApp));
+            job.Item.Dispose();
+        }
+
+        /// <summary>
+        /// Downloads every module's installer, runs them in order and confirms the result with
+        /// AppScanner before the app goes into the installed registry.
+        /// </summary>
+        private async Task<InstallStatus> RunInstallAsync(InstallJob job)
+        {
+            var item = job.Item;
+            await WaitWhilePausedAsync(job).ConfigureAwait(false);
+            SetStatus(job, InstallStatus.Preparing);
+            Directory.CreateDirectory(_downloadFolder);
+            var hasCache = item.LocalApp.HasInstallFileCache(_downloadFolder);
+            foreach (var module in item.AppModuleInstallItems)
+            {
+                module.TryDeleteTheOldInstallerFile(_downloadFolder);
+                var installerPath = Path.Combine(_downloadFolder, module.GetInstallerFileName());
+                if (hasCache)
+                {
+                    var size = new FileInfo(installerPath).Length;
+                    module.LocalAppModule.InstallProgress.TotalDownloadBytes = size;
+                    module.LocalAppModule.InstallProgress.DownloadedBytes = size;
+                    continue;
+                }
+                if (job.IsChecksumOnly)
+                {
+                    item.InstallerErrorCode = InstallerErrorCodes.ChecksumFailedException;
+                    return InstallStatus.DownloadFailed;
+                }
+                if (!await DownloadInstallerAsync(job, module, installerPath).ConfigureAwait(false))
+                {
+                    return InstallStatus.DownloadFailed;
+                }
+            }
+            item.CalculateTotalInstallProgress();
+            RaiseProgress(item);
+
+            SetStatus(job, InstallStatus.InstallPreparing);
+            await WaitWhilePausedAsync(job).ConfigureAwait(false);
+            SetStatus(job, InstallStatus.Installing);
+            var needsReboot = false;
+            foreach (var module in item.AppModuleInstallItems)
+            {
+                var progress = module.LocalAppModule.InstallProgress;
+                using var simulator = new InstallProgressSimulator(p =>
+                {
+                    progress.InstallProgressPercentage = p;
+                    item.CalculateTotalInstallProgress();
+                    RaiseProgress(item);
+                });
+                simulator.Start();
+                int exitCode;
+                try
+                {
+                    var arguments = $"{module.InstallArguments} {module.InstallLocationArguments}".Trim();
+                    exitCode = await RunProcessAsync(Path.Combine(_downloadFolder, module.GetInstallerFileName()), arguments).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    simulator.Failed();
+                    _logger.LogError($"Run the installer of {module} failed: {ex}");
+                    item.InstallerErrorCode = InstallerErrorCodes.UnknownError;
+                    return InstallStatus.InstallFailed;
+                }
+
+                if (exitCode != 0 && exitCode != (int)InstallerErrorCodes.Reboot)
+                {
+                    simulator.Failed();
+                    item.InstallerErrorCode = module.ParseInstallerErrorCode(exitCode);
+                    return InstallStatus.InstallFailed;
+                }
+                simulator.Complete();
+                needsReboot |= exitCode == (int)InstallerErrorCodes.Reboot || module.InstallRequireReboot;
+            }
+
+            SetStatus(job, InstallStatus.VersionDetecting);
+            if (!AppScanner.ScanApp(item.LocalApp))
+            {
+                item.InstallerErrorCode = InstallerErrorCodes.UnknownError;
+                return InstallStatus.VersionDetectionFailed;
+            }
+            InstalledRegistry.AddOrUpdateApp(item.LocalApp);
+            item.InstallerErrorCode = needsReboot ? InstallerErrorCodes.Reboot : InstallerErrorCodes.None;
+            SetStatus(job, InstallStatus.InstallSuccessful);
+            AppInstalled?.Invoke(this, new AppInstalledArgs(item.LocalApp, item.OverrideType));
+            return InstallStatus.InstallSuccessful;
+        }
+
+        /// <summary>
+        /// Downloads one installer into a ".download" file, which becomes the installer when
+        /// complete. A pause keeps the partial file, and the download goes on from its end.
+        /// </summary>
+        private async Task<bool> DownloadInstallerAsync(InstallJob job, AppModuleInstallItem module, string installerPath)
+        {
+            var item = job.Item;
+            var progress = module.LocalAppModule.InstallProgress;
+            var partialPath = installerPath + ".download";
+            while (true)
+            {
+                await WaitWhilePausedAsync(job).ConfigureAwait(false);
+                SetStatus(job, InstallStatus.Downloading);
+                try
+                {
+                    var existing = File.Exists(partialPath) ? new FileInfo(partialPath).Length : 0;
+                    var request = new HttpRequestMessage(HttpMethod.Get, module.DownloadURL);
+                    if (existing > 0)
+                    {
+                        request.Headers.Range = new RangeHeaderValue(existing, null);
+                    }
+                    using var response = await _httpClientFactory.CreateClient().SendAsync(request, HttpCompletionOption.ResponseHeadersRead, item.CT).ConfigureAwait(false);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        item.InstallerErrorCode = GetDownloadErrorCode(response.StatusCode);
+                        _logger.LogError($"Download {module.DownloadURL} failed with status {(int)response.StatusCode}.");
+                        return false;
+                    }
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        existing = 0;
+                    }
+                    progress.TotalDownloadBytes = existing + (response.Content.Headers.ContentLength ?? 0);
+                    progress.DownloadedBytes = existing;
+
+                    using (var source = await response.Content.ReadAsStreamAsync(item.CT).ConfigureAwait(false))
+                    using (var target = new FileStream(partialPath, existing > 0 ? FileMode.Append : FileMode.Create))
+                    {
+                        var buffer = new byte[81920];
+                        int read;
+                        while ((read = await source.ReadAsync(buffer, item.CT).ConfigureAwait(false)) > 0)
+                        {
+                            await target.WriteAsync(buffer.AsMemory(0, read), item.CT).ConfigureAwait(false);
+                            progress.DownloadedBytes += read;
+                            item.CalculateTotalInstallProgress();
+                            RaiseProgress(item);
+                        }
+                    }
+                    File.Move(partialPath, installerPath, true);
+                    return true;
+                }
+                catch (OperationCanceledException) when (job.IsPaused && !job.IsCancelled)
+                {
+                    _logger.LogInformation($"Download of {module} paused at {progress.DownloadedBytes} bytes.");
+                }
+                catch (HttpRequestException ex)
+                {
+                    _logger.LogError($"Download {module.DownloadURL} failed: {ex}");
+                    item.InstallerErrorCode = InstallerErrorCodes.NetworkNotReachable;
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the primary module's uninstaller, then takes the app out of the installed registry.
+        /// </summary>
+        private async Task<InstallStatus> RunUninstallAsync(InstallJob job)
+        {
+            var item = job.Item;
+            var progress = item.LocalApp.InstallProgress;
+            SetStatus(job, InstallStatus.Uninstalling);
+            using var simulator = new InstallProgressSimulator(p =>
+            {
+                progress.UninstallProgressPercentage = p;
+                RaiseProgress(item);
+            });
+            simulator.Start();
+            int exitCode;
+            try
+            {
+                exitCode = await RunProcessAsync(item.UninstallerPath, item.UninstallArguments).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                simulator.Failed();
+                _logger.LogError($"Run the uninstaller of {item} failed: {ex}");
+                item.InstallerErrorCode = InstallerErrorCodes.UnknownError;
+                return InstallStatus.UninstallFailed;
+            }
+
+            if (exitCode != 0 && exitCode != (int)InstallerErrorCodes.Reboot)
+            {
+                simulator.Failed();
+                item.InstallerErrorCode = (InstallerErrorCodes)exitCode;
+                return InstallStatus.UninstallFailed;
+            }
+            simulator.Complete();
+            InstalledRegistry.RemoveApp(item.LocalApp.InternalName);
+            item.InstallerErrorCode = exitCode == 0 ? InstallerErrorCodes.None : InstallerErrorCodes.Reboot;
+            SetStatus(job, InstallStatus.UninstallSuccessful);
+            AppUninstalled?.Invoke(this, new AppUninstalledArgs(item.LocalApp));
+            return InstallStatus.UninstallSuccessful;
+        }
+
+        private static async Task<int> RunProcessAsync(string path, string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo(path, arguments ?? string.Empty)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(path)
+            });
+            await process.WaitForExitAsync().ConfigureAwait(false);
+            return process.ExitCode;
+        }
+
+        /// <summary>
+        /// A paused pass holds here until it is resumed or cancelled.
+        /// </summary>
+        private static async Task WaitWhilePausedAsync(InstallJob job)
+        {
+            while (true)
+            {
+                var resumed = job.Resumed;
+                if (!job.IsPaused || job.IsCancelled)
+                    break;
+                await resumed.Task.ConfigureAwait(false);
+            }
+            if (job.IsCancelled)
+            {
+                throw new OperationCanceledException();
+            }
+        }
+
+        private static InstallerErrorCodes GetDownloadErrorCode(HttpStatusCode statusCode)
+        {
+            return statusCode switch
+            {
+                HttpStatusCode.NotFound => InstallerErrorCodes.FileNotFoundError_CDN,
+                HttpStatusCode.TooManyRequests => InstallerErrorCodes.ServerError_RetryLater,
+                HttpStatusCode.InternalServerError => InstallerErrorCodes.ServerError_InternalServerError,
+                HttpStatusCode.ServiceUnavailable => InstallerErrorCodes.ServerError_ServiceUnavailable,
+                _ => InstallerErrorCodes.DownloadServerError_CDN
+            };
+        }
+
+        private void SetStatus(InstallJob job, InstallStatus status)
+        {
+            job.Item.InstallStatus = status;
+            AppInstallStatusChanged?.Invoke(this, new AppInstallStatusChangedArgs(job.Item.LocalApp, job.Item.OverrideType));
+        }
+
+        private void RaiseProgress(AppInstallItem item)
+        {
+            AppInstallProgressChanged?.Invoke(this, new AppInstallProgressChangedArgs(item.LocalApp));
+        }
+
+        private InstallJob FindJob(string appInternalName)
+        {
+            lock (_queueLock)
+            {
+                return _jobs.Find(x => string.Equals(x.Item.AppIneternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        private IxtelinServerApp FindServerApp(string appInternalName)
+        {
+            return _serverApps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
