@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Ixtelin.Installer.Core.Update;
 
 namespace Ixtelin.Installer.UI.View
 {

@@ -1,4 +1,3 @@
-using Ixtelin.Installer.Hub.Progress;
 using Ixtelin.Installer.UI.Navigation;
 using System.Windows;
 using System.Windows.Controls;

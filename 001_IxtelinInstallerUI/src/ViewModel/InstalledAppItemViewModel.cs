@@ -15,6 +15,7 @@ using Ixtelin.Installer.Core.Models;
 using Ixtelin.Installer.Hub;
 using Ixtelin.Installer.UI.Error;
 using Ixtelin.Installer.UI.Language.Service;
+using ByteConverter = Ixtelin.Installer.Core.Common.ByteConverter;
 
 namespace Ixtelin.Installer.UI.ViewModel
 {

@@ -433,7 +433,9 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
 
     private InstallingAppListDropdownItemViewModel CreateItemViewModel(IxtelinLocalApp app)
     {
-        return new InstallingAppListDropdownItemViewModel(app, _logger, _installerHub, _languageTag, _theme, kinesisBigDataClient, startupOptions);
+        var item = new InstallingAppListDropdownItemViewModel(app, _logger, _installerHub, _languageTag, _theme, kinesisBigDataClient, startupOptions);
+        item.RequestCloseParentPopup += (sender, e) => IsShowDropdown = false;
+        return item;
     }
 
     private void OnAllPropertyChanged()

@@ -3,17 +3,11 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 
-using Ixtelin.Installer.Core.Diagnostics;
 using Ixtelin.Installer.Core.Models;
 using Ixtelin.Installer.Hub;
-using Ixtelin.Installer.UI.BalloonText;
-using Ixtelin.Installer.UI.DragDrop;
 using Ixtelin.Installer.UI.Error;
-using Ixtelin.Installer.UI.Helper;
-using Ixtelin.Installer.UI.KeepAlive;
 using Ixtelin.Installer.UI.Message;
 using Ixtelin.Installer.UI.View;
-using Ixtelin.Installer.UI.WindowState;
 
 namespace Ixtelin.Installer.UI.ViewModel
 {

@@ -3,8 +3,6 @@ using Ixtelin.Installer.Core.Bigdata;
 using Ixtelin.Installer.Core.Events;
 using Ixtelin.Installer.Core.Models;
 using Ixtelin.Installer.Hub;
-using Ixtelin.Installer.UI.Bigdata;
-using Ixtelin.Installer.UI.Constants;
 using Ixtelin.Installer.UI.Error;
 using Ixtelin.Installer.UI.Language.Service;
 using Ixtelin.Installer.UI.Toast;
@@ -21,7 +19,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Ixtelin.Installer.UI.Settings;
 using Ixtelin.Installer.UI.View;
 using Ixtelin.Installer.Core.Bigdata.IxtelinData;
 

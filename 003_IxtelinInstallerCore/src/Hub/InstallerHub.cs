@@ -49,8 +49,9 @@ namespace Ixtelin.Installer.Hub
             _httpClientFactory = httpClientFactory;
             var statDataDownloader = new IxtelinAppStatDataDownloader(httpClientFactory, logger);
             _manifestDownloader = new ManifestDownloader(configuration, httpClientFactory, statDataDownloader, cacheFolder, logger);
-            _logoDownloader = new IxtelinAppLogoDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "logo"));
-            _toastLogoDownloader = new IxtelinAppToastLogoDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "toast"));
+            IconCacheFolder = Path.Combine(cacheFolder, "icons");
+            _logoDownloader = new IxtelinAppLogoDownloader(httpClientFactory, logger, IconCacheFolder);
+            _toastLogoDownloader = new IxtelinAppToastLogoDownloader(httpClientFactory, logger, IconCacheFolder);
             _uspDownloader = new IxtelinAppUspDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "usp"));
             _imageCacheDownloader = new IxtelinAppImageCacheDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "images"));
             _detectManagerDownloader = new IxtelinDetectManagerDownloader(httpClientFactory, logger, Path.Combine(cacheFolder, "dm"));
@@ -64,6 +65,17 @@ namespace Ixtelin.Installer.Hub
         }
 
         internal InstalledRegistry InstalledRegistry { get; }
+
+        /// <summary>
+        /// Where app logos ("&lt;app&gt;.png") and toast icons ("&lt;app&gt;_toast.png",
+        /// "&lt;app&gt;_toast_uninstall.png") are cached.
+        /// </summary>
+        public string IconCacheFolder { get; }
+
+        /// <summary>
+        /// Where installers are downloaded.
+        /// </summary>
+        public string DownloadFolder => _downloadFolder;
 
         #region Events
 
@@ -195,9 +207,9 @@ namespace Ixtelin.Installer.Hub
             if (toastIcon != null)
             {
                 if (!string.IsNullOrEmpty(toastIcon.DefaultIconUrl))
-                    toastIcon.DefaultIconLocalPath = NullIfEmpty(await _toastLogoDownloader.DownloadAsync(toastIcon.DefaultIconUrl, app.AppInternalName).ConfigureAwait(false));
+                    toastIcon.DefaultIconLocalPath = NullIfEmpty(await _toastLogoDownloader.DownloadAsync(toastIcon.DefaultIconUrl, app.AppInternalName + "_toast").ConfigureAwait(false));
                 if (!string.IsNullOrEmpty(toastIcon.UninstalledIconUrl))
-                    toastIcon.UninstalledIconLocalPath = NullIfEmpty(await _toastLogoDownloader.DownloadAsync(toastIcon.UninstalledIconUrl, app.AppInternalName + "_uninstalled").ConfigureAwait(false));
+                    toastIcon.UninstalledIconLocalPath = NullIfEmpty(await _toastLogoDownloader.DownloadAsync(toastIcon.UninstalledIconUrl, app.AppInternalName + "_toast_uninstall").ConfigureAwait(false));
             }
 
             var uspIndex = 0;

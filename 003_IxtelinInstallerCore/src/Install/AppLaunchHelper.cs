@@ -142,7 +142,7 @@ namespace Ixtelin.Installer.Core.Install
         /// Opens the target through explorer.exe with a .lnk or .url file, so the shell launches it
         /// in the user's context rather than inheriting this process's rights.
         /// </summary>
-        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args)
+        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args = "")
         {
             bool isSystem = OSInfo.IsSystem;
             OsLoginUserImpersonator impersonator = null;
