@@ -37,11 +37,7 @@ namespace Ixtelin.Installer.Tests
             return new ManifestDownloader(configuration ?? new InstallerConfiguration(), _factory, statDownloader, _cacheFolder, NullLogger.Instance);
         }
 
-        private IxtelinServerManifestRoot ReadCatalogue()
-        {
-            var json = File.ReadAllText(Path.Combine(_dataFolder, "releases", "5f1c9a.json")).Replace("{base}", _stub.BaseUrl);
-            return JsonSerializer.Deserialize<IxtelinServerManifestRoot>(json);
-        }
+        private IxtelinServerManifestRoot ReadCatalogue() => TestEnvironment.ReadCatalogue(_stub, _dataFolder);
 
         [Fact]
         public async Task DiscoveryWithoutRootOrNamedEndpointFails()

@@ -1,11 +1,8 @@
-using System.Text.Json;
 using Ixtelin.Analytics;
 using Ixtelin.Backend.Stub;
 using Ixtelin.Installer.Core.Events;
 using Ixtelin.Installer.Core.Models;
-using Ixtelin.Installer.Core.Models.Manifest;
 using Ixtelin.Installer.Hub;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixtelin.Installer.Tests
 {
@@ -31,11 +28,7 @@ namespace Ixtelin.Installer.Tests
             _stub = await TestEnvironment.StartStubAsync(out _dataFolder);
             _factory = new StubHttpClientFactory(_stub.BaseUrl);
             _analytics = new IxtelinAnalytics(_stub.BaseUrl);
-            var cacheFolder = Path.Combine(_root, "cache");
-            Directory.CreateDirectory(cacheFolder);
-            var catalogue = File.ReadAllText(Path.Combine(_dataFolder, "releases", "5f1c9a.json")).Replace("{base}", _stub.BaseUrl);
-            File.WriteAllText(Path.Combine(cacheFolder, "manifest.json"), JsonSerializer.Serialize(JsonSerializer.Deserialize<IxtelinServerManifestRoot>(catalogue).Data));
-            _hub = new InstallerHub(NullLogger.Instance, _factory, InstallerConfiguration.Load(), _analytics, Path.Combine(_root, "data"), cacheFolder, DownloadFolder);
+            _hub = TestEnvironment.NewHub(_stub, _dataFolder, _factory, _analytics, _root);
             await _hub.GetServerAppsAsync(new StartupOption(), true);
 
             _hub.AppInstallStatusChanged += (s, e) => { lock (_statuses) _statuses.Add((e.App.InternalName, e.App.InstallStatus)); };

@@ -1,19 +1,15 @@
-using System.Text.Json;
 using Ixtelin.Analytics;
 using Ixtelin.Backend.Stub;
 using Ixtelin.Installer.Core;
 using Ixtelin.Installer.Core.Bigdata;
 using Ixtelin.Installer.Core.Models;
-using Ixtelin.Installer.Core.Models.Manifest;
 using Ixtelin.Installer.Hub;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixtelin.Installer.Tests
 {
     /// <summary>
     /// InstallerHub created as the program creates it; only the HTTP handler sends the product's
-    /// hosts to the backend stand-in. The catalogue comes from manifest.json, as the web fetch
-    /// needs Windows.
+    /// hosts to the backend stand-in.
     /// </summary>
     [Collection("DetectManager")]
     public class HubTests : IAsyncLifetime
@@ -28,12 +24,7 @@ namespace Ixtelin.Installer.Tests
         {
             _stub = await TestEnvironment.StartStubAsync(out _dataFolder);
             _analytics = new IxtelinAnalytics(_stub.BaseUrl);
-            var cacheFolder = Path.Combine(_root, "cache");
-            Directory.CreateDirectory(cacheFolder);
-            var catalogue = File.ReadAllText(Path.Combine(_dataFolder, "releases", "5f1c9a.json")).Replace("{base}", _stub.BaseUrl);
-            File.WriteAllText(Path.Combine(cacheFolder, "manifest.json"), JsonSerializer.Serialize(JsonSerializer.Deserialize<IxtelinServerManifestRoot>(catalogue).Data));
-            _hub = new InstallerHub(NullLogger.Instance, new StubHttpClientFactory(_stub.BaseUrl), InstallerConfiguration.Load(), _analytics,
-                Path.Combine(_root, "data"), cacheFolder, Path.Combine(_root, "download"));
+            _hub = TestEnvironment.NewHub(_stub, _dataFolder, new StubHttpClientFactory(_stub.BaseUrl), _analytics, _root);
         }
 
         public async Task DisposeAsync()

@@ -1,6 +1,12 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Ixtelin.Analytics;
 using Ixtelin.Backend.Stub;
+using Ixtelin.Installer.Core.Models;
+using Ixtelin.Installer.Core.Models.Manifest;
+using Ixtelin.Installer.Hub;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixtelin.Installer.Tests
 {
@@ -129,6 +135,27 @@ namespace Ixtelin.Installer.Tests
                 File.Copy(file, target);
             }
             return BackendStub.StartAsync(dataFolder);
+        }
+    
+        /// <summary>
+        /// The stand-in's catalogue, as its manifest server sends it.
+        /// </summary>
+        public static IxtelinServerManifestRoot ReadCatalogue(BackendStub stub, string dataFolder)
+        {
+            var json = File.ReadAllText(Path.Combine(dataFolder, "releases", "5f1c9a.json")).Replace("{base}", stub.BaseUrl);
+            return JsonSerializer.Deserialize<IxtelinServerManifestRoot>(json);
+        }
+
+        /// <summary>
+        /// InstallerHub created as the program creates it, under root; its catalogue is cached in
+        /// manifest.json, as the web fetch needs Windows.
+        /// </summary>
+        public static InstallerHub NewHub(BackendStub stub, string dataFolder, IHttpClientFactory factory, IxtelinAnalytics analytics, string root)
+        {
+            var cacheFolder = Path.Combine(root, "cache");
+            Directory.CreateDirectory(cacheFolder);
+            File.WriteAllText(Path.Combine(cacheFolder, "manifest.json"), JsonSerializer.Serialize(ReadCatalogue(stub, dataFolder).Data));
+            return new InstallerHub(NullLogger.Instance, factory, InstallerConfiguration.Load(), analytics, Path.Combine(root, "data"), cacheFolder, Path.Combine(root, "download"));
         }
     }
 }
