@@ -160,7 +160,7 @@ namespace Ixtelin.Installer.Hub
         {
             var promotions = new Dictionary<int, IxtelinServerAppPromotionMaterial>();
             var apps = await _manifestDownloader.GetServerAppsAsync(_analytics, isOfflineMode, isUninstall: isUninstall).ConfigureAwait(false);
-            var app = apps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
+            var app = FindServerApp(apps, appInternalName);
             foreach (var promotion in app?.Metadata?.AppPromotions ?? new List<IxtelinServerAppPromotionMaterial>())
             {
                 promotion.PromotionCardBgLocalPath = await _imageCacheDownloader.DownloadAsync(promotion.PromotionCardBgUrl, promotion.AppInternalName).ConfigureAwait(false);
@@ -365,7 +365,7 @@ namespace Ixtelin.Installer.Hub
                 _logger.LogWarning($"Uninstall {appInternalName}: not installed.");
                 return;
             }
-            Enqueue(new InstallJob() { Item = new AppInstallItem(FindServerApp(appInternalName), localApp, InstallOverrideTypes.Install), IsUninstall = true }, InstallStatus.WaitingForUninstalling);
+            Enqueue(new InstallJob() { Item = new AppInstallItem(FindServerApp(_serverApps, appInternalName), localApp, InstallOverrideTypes.Install), IsUninstall = true }, InstallStatus.WaitingForUninstalling);
         }
 
         public List<IxtelinLocalApp> GetInstallingApps()
@@ -475,11 +475,11 @@ namespace Ixtelin.Installer.Hub
 
         private async Task EnqueueAsync(string appInternalName, InstallOverrideTypes overrideType, bool isChecksumOnly, string epName = null, string epHash = null, bool isStaging = false)
         {
-            var serverApp = FindServerApp(appInternalName);
+            var serverApp = FindServerApp(_serverApps, appInternalName);
             if (serverApp == null)
             {
                 var apps = await _manifestDownloader.GetServerAppsAsync(_analytics, isChecksumOnly, epName, epHash, isStaging).ConfigureAwait(false);
-                serverApp = apps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase))
+                serverApp = FindServerApp(apps, appInternalName)
                     ?? throw new InvalidOperationException($"{appInternalName} is not in the catalogue.");
             }
 
@@ -820,9 +820,9 @@ namespace Ixtelin.Installer.Hub
             }
         }
 
-        private IxtelinServerApp FindServerApp(string appInternalName)
+        private static IxtelinServerApp FindServerApp(List<IxtelinServerApp> apps, string appInternalName)
         {
-            return _serverApps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
+            return apps.Find(x => string.Equals(x.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
