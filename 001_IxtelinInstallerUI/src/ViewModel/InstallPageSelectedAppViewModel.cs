@@ -1121,10 +1121,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                 _installingApp = e.App;
 
                 OnAllPropertyChanged();
-
-                // Raised on the event's own thread, ahead of the queued full refresh, which raises
-                // it again.
-                CancelCommand?.NotifyCanExecuteChanged();
             }
         }
 
@@ -1135,8 +1131,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                 _installingApp = null;
 
                 OnAllPropertyChanged();
-
-                CancelCommand?.NotifyCanExecuteChanged();
             }
         }
 
@@ -1147,8 +1141,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                 _installedApp = e.App;
 
                 OnAllPropertyChanged();
-
-                CancelCommand?.NotifyCanExecuteChanged();
             }
         }
 
@@ -1159,8 +1151,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                 _installedApp = null;
 
                 OnAllPropertyChanged();
-
-                CancelCommand?.NotifyCanExecuteChanged();
             }
         }
 
