@@ -41,14 +41,13 @@ namespace Ixtelin.Installer.Core.Models
         InstallSuccessful = 17,
         InstallCompleted = InstallSuccessful,
         Success = InstallSuccessful,
+        ReadyToLaunch = InstallSuccessful,
         SilentInstallManual = 18,
         Cancelling = 19,
 
         Uninstalling = 20,
         UninstallFailed = 21,
         UninstallSuccessful = 22,
-
-        ReadyToLaunch = 23,
     }
 
     /// <summary>
@@ -107,8 +106,7 @@ namespace Ixtelin.Installer.Core.Models
 
         public static bool IsReadyToLaunch(this InstallStatus status)
         {
-            return status == InstallStatus.ReadyToLaunch || status == InstallStatus.InstallSuccessful
-                || status == InstallStatus.VersionDetectionSuccessful;
+            return status == InstallStatus.InstallSuccessful || status == InstallStatus.VersionDetectionSuccessful;
         }
 
         public static bool IsUninstallStage(this InstallStatus status)
