@@ -8,7 +8,7 @@ namespace Ixtelin.Installer.Tests
 {
     /// <summary>
     /// Install passes through InstallerHub as the program creates it. Installers cannot run here,
-    /// so each pass ends install-failed after the download.
+    /// so each pass ends install-failed after the download, and stays listed.
     /// </summary>
     public class HubInstallTests : IAsyncLifetime
     {
@@ -20,6 +20,7 @@ namespace Ixtelin.Installer.Tests
         private readonly string _root = TestEnvironment.NewFolder();
         private readonly List<(string App, InstallStatus Status)> _statuses = new List<(string, InstallStatus)>();
         private readonly Dictionary<string, TaskCompletionSource<IxtelinLocalApp>> _removed = new Dictionary<string, TaskCompletionSource<IxtelinLocalApp>>();
+        private readonly Dictionary<string, TaskCompletionSource<IxtelinLocalApp>> _failed = new Dictionary<string, TaskCompletionSource<IxtelinLocalApp>>();
 
         private string DownloadFolder => Path.Combine(_root, "download");
 
@@ -31,8 +32,13 @@ namespace Ixtelin.Installer.Tests
             _hub = TestEnvironment.NewHub(_stub, _dataFolder, _factory, _analytics, _root);
             await _hub.GetServerAppsAsync(new StartupOption(), true);
 
-            _hub.AppInstallStatusChanged += (s, e) => { lock (_statuses) _statuses.Add((e.App.InternalName, e.App.InstallStatus)); };
-            _hub.InstallingAppRemoved += (s, e) => Removal(e.App.InternalName).TrySetResult(e.App);
+            _hub.AppInstallStatusChanged += (s, e) =>
+            {
+                lock (_statuses) _statuses.Add((e.App.InternalName, e.App.InstallStatus));
+                if (e.App.InstallStatus.IsDownloadFailed() || e.App.InstallStatus.IsInstallFailed())
+                    Signal(_failed, e.App.InternalName).TrySetResult(e.App);
+            };
+            _hub.InstallingAppRemoved += (s, e) => Signal(_removed, e.App.InternalName).TrySetResult(e.App);
         }
 
         public async Task DisposeAsync()
@@ -42,17 +48,19 @@ namespace Ixtelin.Installer.Tests
             await _stub.DisposeAsync();
         }
 
-        private TaskCompletionSource<IxtelinLocalApp> Removal(string app)
+        private static TaskCompletionSource<IxtelinLocalApp> Signal(Dictionary<string, TaskCompletionSource<IxtelinLocalApp>> signals, string app)
         {
-            lock (_removed)
+            lock (signals)
             {
-                if (!_removed.TryGetValue(app, out var removal))
-                    _removed[app] = removal = new TaskCompletionSource<IxtelinLocalApp>(TaskCreationOptions.RunContinuationsAsynchronously);
-                return removal;
+                if (!signals.TryGetValue(app, out var signal))
+                    signals[app] = signal = new TaskCompletionSource<IxtelinLocalApp>(TaskCreationOptions.RunContinuationsAsynchronously);
+                return signal;
             }
         }
 
-        private Task<IxtelinLocalApp> RemovedAsync(string app) => Removal(app).Task.WaitAsync(TimeSpan.FromSeconds(20));
+        private Task<IxtelinLocalApp> RemovedAsync(string app) => Signal(_removed, app).Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        private Task<IxtelinLocalApp> FailedAsync(string app) => Signal(_failed, app).Task.WaitAsync(TimeSpan.FromSeconds(20));
 
         private List<InstallStatus> StatusesOf(string app)
         {
@@ -82,7 +90,7 @@ namespace Ixtelin.Installer.Tests
             _hub.InstallingAppAdded += (s, e) => added.Add(e.App.InternalName);
 
             await _hub.InstallAsync("emily3");
-            var app = await RemovedAsync("emily3");
+            var app = await FailedAsync("emily3");
 
             Assert.Equal(new[] { "emily3" }, added);
             Assert.Equal(new[] { InstallStatus.Queued, InstallStatus.Preparing, InstallStatus.Downloading, InstallStatus.InstallPreparing, InstallStatus.Installing, InstallStatus.InstallFailed }, StatusesOf("emily3"));
@@ -91,7 +99,6 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal(39, app.InstallProgress.TotalDownloadBytes);
             Assert.Equal(File.ReadAllBytes(Source("Ixtelin_Synapse_4.1.0.exe")), File.ReadAllBytes(Path.Combine(DownloadFolder, "Ixtelin_Synapse_4.1.0.exe")));
             Assert.False(File.Exists(Path.Combine(DownloadFolder, "Ixtelin_Synapse_4.0.0.exe")));
-            Assert.Empty(_hub.GetInstallingApps());
         }
 
         [Fact]
@@ -106,8 +113,8 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal(new[] { "emily3", "chroma" }, _hub.GetInstallingApps().Select(x => x.InternalName));
             Assert.Equal(new[] { "chroma" }, _hub.GetWaitingApps().Select(x => x.InternalName));
             Assert.Equal(InstallStatus.WaitingForUpdating, Installing("chroma").InstallStatus);
-            await RemovedAsync("emily3");
-            Assert.Equal(InstallStatus.InstallFailed, (await RemovedAsync("chroma")).InstallStatus);
+            await FailedAsync("emily3");
+            Assert.Equal(InstallStatus.InstallFailed, (await FailedAsync("chroma")).InstallStatus);
             lock (_statuses)
                 Assert.True(_statuses.IndexOf(("emily3", InstallStatus.InstallFailed)) < _statuses.IndexOf(("chroma", InstallStatus.Preparing)));
         }
@@ -128,7 +135,7 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal(kept, new FileInfo(partial).Length);
 
             _hub.Resume("emily3");
-            await RemovedAsync("emily3");
+            await FailedAsync("emily3");
 
             Assert.Contains($"/files/installers/Ixtelin_Synapse_4.1.0.exe bytes={kept}-", _factory.Requests);
             Assert.Equal(File.ReadAllBytes(Source("Ixtelin_Synapse_4.1.0.exe")), File.ReadAllBytes(Path.Combine(DownloadFolder, "Ixtelin_Synapse_4.1.0.exe")));
@@ -160,7 +167,7 @@ namespace Ixtelin.Installer.Tests
             File.Copy(Source("Ixtelin_Chroma_3.2.0.exe"), Path.Combine(DownloadFolder, "Ixtelin_Chroma_3.2.0.exe"));
 
             await _hub.RepairAsync("chroma", true);
-            var app = await RemovedAsync("chroma");
+            var app = await FailedAsync("chroma");
 
             Assert.DoesNotContain(_factory.Requests, r => r.StartsWith("/files/installers"));
             Assert.Equal(38, app.InstallProgress.DownloadedBytes);
@@ -168,20 +175,32 @@ namespace Ixtelin.Installer.Tests
         }
 
         [Fact]
-        public async Task AFailedDownloadGivesTheDownloadFailedStatusAndItsCode()
+        public async Task AFailedDownloadStaysListedUntilQueuedAgainOrCancelled()
         {
             File.Delete(Source("Ixtelin_Synapse_4.1.0.exe"));
 
             await _hub.InstallAsync("emily3");
-            var missing = await RemovedAsync("emily3");
+            var missing = await FailedAsync("emily3");
             await _hub.InstallAsync("chroma", isChecksumOnly: true);
-            var notCached = await RemovedAsync("chroma");
+            var notCached = await FailedAsync("chroma");
 
+            Assert.Equal(new[] { missing, notCached }, _hub.GetInstallingApps());
+            Assert.Equal(new[] { InstallStatus.Queued, InstallStatus.Preparing, InstallStatus.Downloading, InstallStatus.DownloadFailed }, StatusesOf("emily3"));
             Assert.Equal(InstallStatus.DownloadFailed, missing.InstallStatus);
             Assert.Equal(InstallerErrorCodes.FileNotFoundError_CDN, missing.InstallerErrorCode);
             Assert.Equal(InstallStatus.DownloadFailed, notCached.InstallStatus);
             Assert.Equal(InstallerErrorCodes.ChecksumFailedException, notCached.InstallerErrorCode);
             Assert.Empty(Directory.GetFiles(DownloadFolder));
+
+            await _hub.InstallAsync("emily3");
+            await WaitUntil(() => StatusesOf("emily3").Count(x => x == InstallStatus.DownloadFailed) == 2);
+            Assert.Equal(new[] { "chroma", "emily3" }, _hub.GetInstallingApps().Select(x => x.InternalName));
+            Assert.NotSame(missing, Installing("emily3"));
+
+            _hub.Cancel("chroma");
+            Assert.Same(notCached, await RemovedAsync("chroma"));
+            Assert.Equal(InstallStatus.None, notCached.InstallStatus);
+            Assert.Equal(new[] { "emily3" }, _hub.GetInstallingApps().Select(x => x.InternalName));
         }
 
         [Fact]

@@ -324,6 +324,11 @@ namespace Ixtelin.Installer.Hub
             /// Set once its entry into the queue has been announced; the runner takes only these.
             /// </summary>
             public bool IsAnnounced;
+            /// <summary>
+            /// Set when an install, update or repair failed; it stays listed, and is not run, until
+            /// it is queued again or cancelled.
+            /// </summary>
+            public bool IsFailed;
             public volatile bool IsPaused;
             public volatile bool IsCancelled;
             public InstallStatus StatusBeforePause;
@@ -496,15 +501,23 @@ namespace Ixtelin.Installer.Hub
         {
             job.Item.InstallStatus = status;
             job.Item.InstallerErrorCode = InstallerErrorCodes.None;
+            InstallJob failedJob;
             lock (_queueLock)
             {
-                if (_jobs.Any(x => string.Equals(x.Item.AppIneternalName, job.Item.AppIneternalName, StringComparison.OrdinalIgnoreCase)))
+                var queuedJob = _jobs.FirstOrDefault(x => string.Equals(x.Item.AppIneternalName, job.Item.AppIneternalName, StringComparison.OrdinalIgnoreCase));
+                if (queuedJob != null && !queuedJob.IsFailed)
                 {
                     _logger.LogInformation($"{job.Item.AppIneternalName} is already queued.");
                     job.Item.Dispose();
                     return;
                 }
+                failedJob = queuedJob;
+                _jobs.Remove(failedJob);
                 _jobs.Add(job);
+            }
+            if (failedJob != null)
+            {
+                LeaveQueue(failedJob, failedJob.Item.InstallStatus);
             }
             InstallingAppAdded?.Invoke(this, new InstallingAppAddedArgs(job.Item.LocalApp));
             SetStatus(job, status);
@@ -525,7 +538,7 @@ namespace Ixtelin.Installer.Hub
                 InstallJob job;
                 lock (_queueLock)
                 {
-                    job = _jobs.FirstOrDefault(x => x.IsAnnounced);
+                    job = _jobs.FirstOrDefault(x => x.IsAnnounced && !x.IsFailed);
                     _currentJob = job;
                     if (job == null)
                     {
@@ -550,10 +563,20 @@ namespace Ixtelin.Installer.Hub
                     endStatus = job.Item.InstallStatus.IsDownloading() || job.Item.InstallStatus.IsWaitForDownload() ? InstallStatus.DownloadFailed : InstallStatus.InstallFailed;
                 }
 
+                // A failed install, update or repair stays listed with its status and error code.
                 lock (_queueLock)
                 {
-                    _jobs.Remove(job);
+                    job.IsFailed = !job.IsUninstall && !job.IsCancelled && (endStatus.IsDownloadFailed() || endStatus.IsInstallFailed());
+                    if (!job.IsFailed)
+                    {
+                        _jobs.Remove(job);
+                    }
                     _currentJob = null;
+                }
+                if (job.IsFailed)
+                {
+                    SetStatus(job, endStatus);
+                    continue;
                 }
                 LeaveQueue(job, endStatus);
             }
