@@ -455,6 +455,10 @@ public sealed class InstalledPageViewModel:ObservableRecipient
     private async Task CancelUninstallAll()
     {
         log.LogDebug("CancelUninstallAll from UI");
+        foreach (var p in IxtelinInstalledAppList.Where(p => p.LocalApp != null && p.LocalApp.InstallStatus == InstallStatus.WaitingForUninstalling))
+        {
+            installerHub.Cancel(p.LocalApp!.InternalName);
+        }
         await Task.CompletedTask;
     }
 
@@ -534,7 +538,7 @@ public sealed class InstalledPageViewModel:ObservableRecipient
     }
 
     /// <summary>
-    /// Enabled while any app waits to be uninstalled, though the command itself only logs.
+    /// Enabled while any app waits to be uninstalled; the command cancels each of them.
     /// </summary>
     private bool CanCancelUninstallAll()
     {
