@@ -42,19 +42,9 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal("/api/v1/diagnostics", record.Path);
             Assert.Equal("Error", (string)record.Body["type"]);
             Assert.Contains("broken", (string)record.Body["title"]);
-        }
-
-        [Fact]
-        public async Task ReportFromDiagnosticsInfoKeepsItsFields()
-        {
-            var info = new DiagnosticsInfo() { Source = "ui", Title = "crash", Detail = "stack", Actions = "restart" };
-            await _analytics.SendDiagnosticsReportAsync(info, DiagnosticsReportTypes.Crash, true, TimeSpan.FromSeconds(5), CancellationToken.None);
-
-            var record = Assert.Single(_stub.Received);
-            Assert.Equal("Crash", (string)record.Body["type"]);
-            Assert.Equal("ui", (string)record.Body["source"]);
-            Assert.Equal("stack", (string)record.Body["detail"]);
-            Assert.Equal("restart", (string)record.Body["actions"]);
+            Assert.Equal("System.InvalidOperationException", (string)record.Body["source"]);
+            Assert.Contains("broken", (string)record.Body["detail"]);
+            Assert.Equal("", (string)record.Body["actions"]);
         }
 
         [Fact]

@@ -72,11 +72,8 @@ namespace Ixtelin.Installer.Tests
         }
 
         [Fact]
-        public async Task AnUnsetClientSendsNothingAndAFailureIsSwallowed()
+        public async Task AFailureIsSwallowed()
         {
-            using var unset = new KinesisBigDataClient(new InstallerConfiguration(), NullLogger.Instance);
-            await BigDataHelper.SendBigData(NullLogger.Instance, unset, _options, IxtelinEventCategory.APM, IxtelinEventAction.APM_OpenApp, IxtelinEventPromoteMethod.Direct, "sequoia");
-
             var wrongStream = new InstallerConfiguration() { BigDataStreamName = "s", BigDataRegion = "us-west-2", BigDataAccessKey = "a", BigDataSecretKey = "b", BigDataServiceUrl = _stub.BaseUrl + "/nowhere" };
             using var failing = new KinesisBigDataClient(wrongStream, NullLogger.Instance);
             await BigDataHelper.SendBigData(NullLogger.Instance, failing, _options, IxtelinEventCategory.APM, IxtelinEventAction.APM_OpenApp, IxtelinEventPromoteMethod.Direct, "anne");

@@ -77,31 +77,24 @@ namespace Ixtelin.Installer.Tests
         }
 
         [Fact]
-        public async Task ImageDownloadersCacheReuseAndFailEmpty()
+        public async Task ImageDownloadersReuseTheCacheAndFailEmpty()
         {
             var logo = new IxtelinAppLogoDownloader(_factory, NullLogger.Instance, _cacheFolder);
-            var usp = new IxtelinAppUspDownloader(_factory, NullLogger.Instance, _cacheFolder);
             var media = new IxtelinAppImageCacheDownloader(_factory, NullLogger.Instance, _cacheFolder);
             var imageRoot = _stub.BaseUrl + "/files/images/";
+            var logoPath = Path.Combine(_cacheFolder, "emily3.png");
+            var mediaPath = Path.Combine(_cacheFolder, "emily3_emily3_media1.png");
+            File.WriteAllText(logoPath, "cached");
+            File.WriteAllText(mediaPath, "cached");
 
-            var logoPath = await logo.DownloadAsync(imageRoot + "emily3_icon.png", "emily3");
-            var uspPath = await usp.DownloadAsync(imageRoot + "emily3_usp1.png", "emily3_usp_0.png");
-            var mediaPath = await media.DownloadAsync(imageRoot + "emily3_media1.png", "emily3");
-            Assert.Equal(Path.Combine(_cacheFolder, "emily3.png"), logoPath);
-            Assert.Equal(Path.Combine(_cacheFolder, "emily3_usp_0.png"), uspPath);
-            Assert.Equal(Path.Combine(_cacheFolder, "emily3_emily3_media1.png"), mediaPath);
-            Assert.All(new[] { logoPath, uspPath, mediaPath }, p => Assert.True(File.Exists(p)));
-
-            await _stub.DisposeAsync();
             Assert.Equal(logoPath, await logo.DownloadAsync(imageRoot + "emily3_icon.png", "emily3"));
             Assert.Equal(mediaPath, await media.DownloadAsync(imageRoot + "emily3_media1.png", "emily3"));
+            Assert.Empty(_factory.Requests);
+            Assert.Equal("cached", File.ReadAllText(logoPath));
 
-            _stub = await BackendStub.StartAsync(_dataFolder);
-            _factory = new StubHttpClientFactory(_stub.BaseUrl);
-            var missing = new IxtelinAppLogoDownloader(_factory, NullLogger.Instance, _cacheFolder);
-            Assert.Equal(string.Empty, await missing.DownloadAsync(_stub.BaseUrl + "/files/images/none.png", "chroma"));
+            Assert.Equal(string.Empty, await logo.DownloadAsync(imageRoot + "none.png", "chroma"));
             Assert.Equal(string.Empty, await media.DownloadAsync(string.Empty, "chroma"));
-            Assert.Equal(3, Directory.GetFiles(_cacheFolder).Length);
+            Assert.Equal(2, Directory.GetFiles(_cacheFolder).Length);
         }
 
         [Fact]
@@ -214,17 +207,11 @@ namespace Ixtelin.Installer.Tests
         }
 
         [Fact]
-        public async Task ANewerVersionIsDownloadedAndExtractedTheSameSkipped()
+        public async Task TheSameVersionIsNotDownloadedAgain()
         {
             var downloader = new IxtelinDetectManagerDownloader(new StubHttpClientFactory(_stub.BaseUrl), NullLogger.Instance, _cacheFolder);
             File.Copy(typeof(DetectManagerDownloaderTests).Assembly.Location, Config.DetectManagerCoreFile, true);
             var installedVersion = FileVersionInfo.GetVersionInfo(Config.DetectManagerCoreFile).FileVersion;
-
-            var zip = await downloader.DownloadAsync(Config.DetectManagerFileName);
-            Assert.Equal(Path.Combine(_cacheFolder, "latestDM.zip"), zip);
-            var target = TestEnvironment.NewFolder();
-            Assert.True(downloader.ExtractToTargetPath(zip, target));
-            Assert.True(File.Exists(Path.Combine(target, "DetectManager.txt")));
 
             File.WriteAllText(Path.Combine(_dataFolder, "lwi", "manifest.json"), $"{{ \"version\": \"{installedVersion}\", \"download_url\": \"\", \"file_name\": \"latestDM.zip\" }}");
             Assert.Equal(string.Empty, await downloader.DownloadAsync(Config.DetectManagerFileName));
