@@ -5,8 +5,8 @@ using System.Text;
 namespace Ixtelin.Analytics
 {
     /// <summary>
-    /// Base of the HTTP client failures. Keeps the request that failed; the message names its
-    /// method and URL, and with debug also its headers and body.
+    /// Base of the HTTP client failures. The message names the failed request's method and URL,
+    /// and with debug also its headers and body.
     /// </summary>
     public class ClientNetException : Exception
     {
@@ -17,13 +17,8 @@ namespace Ixtelin.Analytics
 
         public ClientNetException(Exception innerEx, HttpRequestMessage request, bool debug) : base(DescribeRequest(request, debug), innerEx)
         {
-            Request = request;
-            IsDebug = debug;
+
         }
-
-        public HttpRequestMessage Request { get; private set; }
-
-        public bool IsDebug { get; private set; }
 
         private static string DescribeRequest(HttpRequestMessage request, bool debug)
         {

@@ -11,9 +11,6 @@ namespace Ixtelin.Installer.Core.Models.ServerManifest
         [JsonPropertyName("lwi_error_code")]
         public string LwiErrorCode { get; set; } = string.Empty;
 
-        [JsonPropertyName("description")]
-        public string Description { get; set; } = string.Empty;
-
         /// <summary>
         /// A value that names no error gives UnknownError.
         /// </summary>
