@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.Json;
 using Ixtelin.Backend.Stub;
 using Ixtelin.Installer.Core;
@@ -63,11 +64,15 @@ namespace Ixtelin.Installer.Tests
         }
 
         [Fact]
-        public async Task TheCachedManifestIsServedOfflineAndNoCacheFails()
+        public async Task TheCachedManifestIsServedOfflineOrWhenTheServerFailsAndNoCacheFails()
         {
+            var noRoot = new InstallerConfiguration() { DiscoveryServerRoot = string.Empty };
             await Assert.ThrowsAsync<AggregateException>(() => NewManifestDownloader().GetManifestAsync(isOfflineMode: true));
+            var failed = await Assert.ThrowsAsync<AggregateException>(() => NewManifestDownloader(noRoot).GetManifestAsync());
+            Assert.IsType<NoDiscoveryRootException>(failed.InnerExceptions[0]);
 
             File.WriteAllText(Path.Combine(_cacheFolder, "manifest.json"), JsonSerializer.Serialize(ReadCatalogue().Data));
+            Assert.Equal(2, (await NewManifestDownloader(noRoot).GetServerAppsAsync()).Count);
             var apps = await NewManifestDownloader().GetServerAppsAsync(isOfflineMode: true);
 
             Assert.Equal(new[] { "emily3", "chroma" }, apps.Select(x => x.AppInternalName));
@@ -137,6 +142,10 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal(InstallerErrorCodes.Reboot, module.ParseInstallerErrorCode(3010));
             Assert.True(module.ParseInstallerErrorCode(1603).IsUnknown());
             Assert.False(InstallerErrorCodes.Reboot.IsUnknown());
+
+            _ = item.CT;
+            item.Dispose();
+            Assert.False(item.CT.CanBeCanceled);
         }
 
         [Fact]
@@ -147,7 +156,9 @@ namespace Ixtelin.Installer.Tests
             registry.InstalledAppAdded += (s, e) => events.Add("added " + e.App.InternalName);
             registry.InstalledAppUpdated += (s, e) => events.Add("updated " + e.App.Version);
             registry.InstalledAppRemoved += (s, e) => events.Add("removed " + e.App.InternalName);
-            var app = ReadCatalogue().Data.IxtelinServerApps[0].CreateLocalApp();
+            var serverApp = ReadCatalogue().Data.IxtelinServerApps[0];
+            serverApp.Metadata.AppIconUrl = "images/emily3_icon.png";
+            var app = serverApp.CreateLocalApp();
             var file = Path.Combine(_cacheFolder, "installed.json");
 
             registry.AddOrUpdateApp(app);
@@ -155,6 +166,7 @@ namespace Ixtelin.Installer.Tests
             Assert.Equal(new Version(4, 1, 0), registry.GetApp("EMILY3").Version);
 
             app.Modules[0].ModuleVersion = new Version(4, 2);
+            File.WriteAllText(file, string.Empty);
             registry.AddOrUpdateApp(app);
             Assert.Equal(new Version(4, 2), registry.GetModule("Ixtelin Synapse").ModuleVersion);
 
@@ -215,6 +227,24 @@ namespace Ixtelin.Installer.Tests
 
             File.WriteAllText(Path.Combine(_dataFolder, "lwi", "manifest.json"), $"{{ \"version\": \"{installedVersion}\", \"download_url\": \"\", \"file_name\": \"latestDM.zip\" }}");
             Assert.Equal(string.Empty, await downloader.DownloadAsync(Config.DetectManagerFileName));
+        }
+
+        [Fact]
+        public void AnExtractedPackageKeepsItsFoldersAndIsReleased()
+        {
+            var downloader = new IxtelinDetectManagerDownloader(new StubHttpClientFactory(_stub.BaseUrl), NullLogger.Instance, _cacheFolder);
+            var package = Path.Combine(_cacheFolder, "package.zip");
+            var target = Path.Combine(_cacheFolder, "target");
+            using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("plugins/");
+                using var writer = new StreamWriter(archive.CreateEntry("plugins/device.txt").Open());
+                writer.Write("device");
+            }
+
+            Assert.True(downloader.ExtractToTargetPath(package, target));
+            Assert.Equal("device", File.ReadAllText(Path.Combine(target, "plugins", "device.txt")));
+            new FileStream(package, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }

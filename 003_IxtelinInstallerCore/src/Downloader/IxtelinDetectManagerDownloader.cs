@@ -202,7 +202,7 @@ namespace Ixtelin.Installer.Core.Downloader
                     return false;
                 }
 
-                var zipArchive = new System.IO.Compression.ZipArchive(File.OpenRead(source), System.IO.Compression.ZipArchiveMode.Read);
+                using var zipArchive = new System.IO.Compression.ZipArchive(File.OpenRead(source), System.IO.Compression.ZipArchiveMode.Read);
 
                 if (!overwrite)
                 {
@@ -210,11 +210,8 @@ namespace Ixtelin.Installer.Core.Downloader
                     return true;
                 }
 
-                foreach (var entry in zipArchive.Entries)
-                {
-                    var targetPath = Path.Combine(destination, entry.Name);
-                    entry.ExtractToFile(targetPath, overwrite: true);
-                }
+                // Keeps the archive's folders, as the call above does, and replaces existing files.
+                zipArchive.ExtractToDirectory(destination, overwriteFiles: true);
                 return true;
             }
             catch (Exception ex)

@@ -102,8 +102,7 @@ namespace Ixtelin.Installer.Core.Downloader
         {
             try
             {
-                // The betaTag argument is not passed on here, so beta lookups use an empty tag.
-                var manifest = await GetManifestAsync(null, false, null, null, false, isBeta, "");
+                var manifest = await GetManifestAsync(null, false, null, null, false, isBeta, betaTag);
                 if (manifest?.IxtelinServerApps != null)
                 {
                     return manifest.IxtelinServerApps
@@ -132,9 +131,8 @@ namespace Ixtelin.Installer.Core.Downloader
                 try
                 {
                     IxtelinServerManifestData? manifestData = await GetManifestFromWebAsync(ra, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall).ConfigureAwait(false);
-                    // A null from the web (non-success status or empty data) falls through to the
-                    // local cache. A thrown error is rethrown, so the cache fallback below is only
-                    // reached on null or in offline mode.
+                    // A null from the web (non-success status or empty data) or a thrown error
+                    // falls through to the local cache.
                     if (manifestData != null)
                     {
                         return manifestData;
@@ -144,7 +142,6 @@ namespace Ixtelin.Installer.Core.Downloader
                 {
                     httpEx = ex;
                     _logger.LogError(ex, "Try to retrieve the manifest from the server failed.");
-                    throw;
                 }
             }
 
@@ -168,8 +165,8 @@ namespace Ixtelin.Installer.Core.Downloader
             catch (Exception ex)
             {
                 _logger.LogCritical(ex, "Try to load the manifest from local cache failed.");
-                // httpEx is always null on this path, because web failures rethrow before reaching
-                // here; AggregateException refuses a null inner exception, so only set ones go in.
+                // httpEx is null offline or when the web returned no data; AggregateException
+                // refuses a null inner exception, so only set ones go in.
                 throw new AggregateException("Both retrieving the manifest from server and loading the manifest from local cache failed.", new[] { httpEx, ex }.Where(e => e != null));
             }
         }

@@ -187,6 +187,7 @@ namespace Ixtelin.Installer.Core.Install
             _disposed = true;
 
             _cts?.Dispose();
+            _cts = null;
         }
 
         /// <summary>
@@ -415,9 +416,9 @@ namespace Ixtelin.Installer.Core.Install
             }
 
             var searchPattern = $"{moduleInternalName}_*.exe".Replace(' ', '_');
-            // The version is taken from the text after the last underscore, so a module name
-            // containing underscores still yields only the trailing version part.
-            var regex = new Regex(@"^.*_(?<version>[^_]+)\.exe$");
+            // The version is the text after the module's own name and an underscore, so another
+            // module whose name starts with this one and an underscore does not match.
+            var regex = new Regex("^" + Regex.Escape(moduleInternalName.Replace(' ', '_')) + @"_(?<version>[^_]+)\.exe$");
             var files = directoryInfo.GetFiles(searchPattern, SearchOption.TopDirectoryOnly);
             foreach (var file in files)
             {

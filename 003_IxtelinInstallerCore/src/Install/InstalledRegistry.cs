@@ -80,6 +80,9 @@ namespace Ixtelin.Installer.Core.Install
         {
             List<IxtelinLocalApp> addedApps = new List<IxtelinLocalApp>();
             List<IxtelinLocalApp> updatedApps = new List<IxtelinLocalApp>();
+            // Takes in another process's write that our watcher has not reloaded yet, so the save
+            // below does not overwrite it.
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
 
             lock (_lock)
             {
@@ -178,6 +181,7 @@ namespace Ixtelin.Installer.Core.Install
         public void RemoveApp(string name)
         {
             IxtelinLocalApp removedApp = null;
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
 
             lock (_lock)
             {
@@ -202,7 +206,7 @@ namespace Ixtelin.Installer.Core.Install
                             removedApp.InternalName = name;
                             removedApp.PublicName = app.PublicName;
                             removedApp.Icon = app.Icon;
-                            removedApp.IconLocalPath = app.Icon?.LocalPath ?? string.Empty;
+                            removedApp.IconLocalPath = (app.Icon?.IsAbsoluteUri == true ? app.Icon.LocalPath : null) ?? string.Empty;
                             removedApp.DefaultToastIconLocalPath = app.DefaultToastIconLocalPath;
                             removedApp.UninstallToastIconLocalPath = app.UninstallToastIconLocalPath;
                             // The list is filled in by the loop below, so the event receives the
@@ -293,7 +297,7 @@ namespace Ixtelin.Installer.Core.Install
 
             if (!AppScanner.ScanApp(app))
             {
-                RemoveApp(name);
+                RemoveApp(app.InternalName);
 
                 return null;
             }
@@ -338,6 +342,7 @@ namespace Ixtelin.Installer.Core.Install
         public IxtelinLocalAppModule ScanModule(string name)
         {
             IxtelinLocalAppModule module;
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
             lock (_lock)
             {
                 module = _currentInstalledRegistry?.LocalAppModules?.FirstOrDefault((x) => x.ModuleInternalName == name);
@@ -462,7 +467,7 @@ namespace Ixtelin.Installer.Core.Install
                     // This read happens before the mutex is taken, so another process may still be
                     // writing. The load itself then runs under the mutex.
                     var lastWriteTime = new FileInfo(e.FullPath).LastWriteTime;
-                    if (lastWriteTime != _lastWriteTime)
+                    if (!_disposed && lastWriteTime != _lastWriteTime)
                     {
                         _logger.LogInformation("The installed.json file was updated, attempt to reload installed registry.");
                         InstalledRegistryRoot newInstalledRegistry;
@@ -472,11 +477,16 @@ namespace Ixtelin.Installer.Core.Install
                         {
                             _sharedStatusMutex.WaitOne();
 
-                            // A failed or missing load returns null, which makes every previous
-                            // app count as removed below.
                             newInstalledRegistry = LoadInstalledRegistry(out lastWriteTime);
 
                             currentInstalledRegistry = _currentInstalledRegistry;
+                            // A failed or missing load returns null. The registry and its write time
+                            // are then kept, so no app counts as removed and a later change retries.
+                            if (newInstalledRegistry == null)
+                            {
+                                newInstalledRegistry = currentInstalledRegistry;
+                                lastWriteTime = _lastWriteTime;
+                            }
 
                             _currentInstalledRegistry = newInstalledRegistry;
                             _lastWriteTime = lastWriteTime;
@@ -723,7 +733,9 @@ namespace Ixtelin.Installer.Core.Install
                             InternalName = slimApp.InternalName,
                             PublicName = slimApp.PublicName,
                             Icon = slimApp.Icon,
+                            IconLocalPath = slimApp.IconLocalPath,
                             Modules = modules,
+                            LastInstalledTimeStamp = slimApp.LastInstalledTimeStamp,
                             InstallStatus = InstallStatus.ReadyToLaunch,
                             InstallProgress = new InstallProgress()
                         };

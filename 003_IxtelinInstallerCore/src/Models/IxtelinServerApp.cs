@@ -79,15 +79,17 @@ namespace Ixtelin.Installer.Core.Models
             Uri logoPath = null;
             if (!string.IsNullOrEmpty(Metadata.AppIconUrl))
                 Uri.TryCreate(Metadata.AppIconUrl, UriKind.RelativeOrAbsolute, out logoPath);
+            // Only an absolute URI has a local path.
+            var logoLocalPath = logoPath?.IsAbsoluteUri == true ? logoPath.LocalPath : null;
 
             return new IxtelinLocalApp()
             {
                 InternalName = AppInternalName,
                 PublicName = Metadata.AppPublicName,
                 Icon = logoPath,
-                IconLocalPath = Metadata.AppLogoLocalPath ?? logoPath?.LocalPath ?? string.Empty,
-                DefaultToastIconLocalPath = Metadata.AppToastIcon?.DefaultIconLocalPath ?? logoPath?.LocalPath,
-                UninstallToastIconLocalPath = Metadata.AppToastIcon?.UninstalledIconLocalPath ?? logoPath?.LocalPath,
+                IconLocalPath = Metadata.AppLogoLocalPath ?? logoLocalPath ?? string.Empty,
+                DefaultToastIconLocalPath = Metadata.AppToastIcon?.DefaultIconLocalPath ?? logoLocalPath,
+                UninstallToastIconLocalPath = Metadata.AppToastIcon?.UninstalledIconLocalPath ?? logoLocalPath,
                 Modules = Modules?.Select(x => x.CreateLocalAppModule())?.ToList() ?? new List<IxtelinLocalAppModule>(),
                 InstallProgress = new InstallProgress()
             };
