@@ -279,7 +279,8 @@ namespace Ixtelin.Installer.Core.Install
                             // Targets the interactive window station and desktop, so the new
                             // window appears on the user's screen rather than on the service
                             // desktop.
-                            startupInfo.lpDesktop = (char*)Marshal.StringToHGlobalUni(@"winsta0\default").ToPointer();
+                            var desktop = Marshal.StringToHGlobalUni(@"winsta0\default");
+                            startupInfo.lpDesktop = (char*)desktop.ToPointer();
                             if (isHiddenWindow)
                             {
                                 startupInfo.dwFlags = Kernel32.StartupInfoFlags.STARTF_USESHOWWINDOW;
@@ -291,7 +292,7 @@ namespace Ixtelin.Installer.Core.Install
                             var ok = Kernel32.CreateProcessAsUser(
                                 newId.Token,
                                 null,
-                                string.IsNullOrEmpty(arguments) ? explorerShortcutPath : explorerShortcutPath + " " + arguments,
+                                string.IsNullOrEmpty(arguments) ? explorerShortcutPath : explorerShortcutPath + " \"" + batFileName + "\"",
                                 sa, sa,
                                 false,
                                 flags,
@@ -300,9 +301,9 @@ namespace Ixtelin.Installer.Core.Install
                                 ref startupInfo,
                                 out processInfo);
 
-                            // The batch file is deleted only after a successful start. The
-                            // 5-second delay gives cmd time to open and read it before it
-                            // disappears.
+                            // After a successful start the batch file is deleted with a
+                            // 5-second delay, which gives cmd time to open and read it before it
+                            // disappears. A failed start deletes it below.
                             if (ok && isBatCreated)
                             {
                                 // give 5sec waiting and remove the tempBatFile.
@@ -318,9 +319,15 @@ namespace Ixtelin.Installer.Core.Install
                             if (!ok)
                             {
                                 int error = Marshal.GetLastWin32Error();
+                                Marshal.FreeHGlobal(desktop);
+                                if (isBatCreated)
+                                {
+                                    File.Delete(batFileName);
+                                }
                                 logger?.LogDebug($"Failed to create process as user: Error = {error}");
                                 throw new InvalidOperationException($"Failed to create {explorerShortcutPath} process: {error}");
                             }
+                            Marshal.FreeHGlobal(desktop);
 
                             // After a 1-second grace period the launcher process is terminated.
                             // The app it started keeps running. Failure here is only logged.
@@ -343,18 +350,20 @@ namespace Ixtelin.Installer.Core.Install
                                     logger?.LogDebug($"Error occured when trying to stop the CMD process to start up the application");
                                 }
                             }
+                            Kernel32.CloseHandle(processInfo.hProcess);
+                            Kernel32.CloseHandle(processInfo.hThread);
                         }
                     }
                 }
                 else
                 {
                     //Start cmd process in hidden to launch the app
-                    Process process = new Process();
+                    using Process process = new Process();
                     process.StartInfo.WorkingDirectory = workingDirectory;
                     process.StartInfo.FileName = "cmd.exe";
                     // Run from cmd: START /MIN runs Explorer.exe with /C and the batch path, and
                     // the cmd window itself stays hidden.
-                    process.StartInfo.Arguments = string.IsNullOrEmpty(batFileName) ? (explorerPath) : ("START /MIN " + explorerShortcutPath + " /C \"" + batFileName + "\"");
+                    process.StartInfo.Arguments = !isBatCreated ? (explorerPath) : ("START /MIN " + explorerShortcutPath + " /C \"" + batFileName + "\"");
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.UseShellExecute = false;
@@ -394,7 +403,7 @@ namespace Ixtelin.Installer.Core.Install
         {
             // A target that is not a valid URI returns an empty string, and the caller treats that
             // as a format error.
-            if (!Uri.TryCreate(targetPath, UriKind.RelativeOrAbsolute, out var uriSchemeResult))
+            if (!Uri.TryCreate(targetPath, UriKind.Absolute, out var uriSchemeResult))
                 return string.Empty;
 
             if (uriSchemeResult.Scheme == Uri.UriSchemeFile || uriSchemeResult.Scheme == Uri.UriSchemeFtp)
