@@ -12,6 +12,7 @@ namespace Ixtelin.Installer.Core.Install
     {
         private readonly Action<double> _progressChangedAction;
         private readonly CancellationTokenSource _CTS;
+        private readonly object _lock = new object();
 
         public InstallProgressSimulator(Action<double> progressChangedAction)
         {
@@ -41,27 +42,33 @@ namespace Ixtelin.Installer.Core.Install
                         break;
                     }
 
-                    // Cancellation is only checked every 300 ms, so one more tick can land after
-                    // Complete has already reported 1.0.
-                    if (_CTS.IsCancellationRequested || progress >= 0.9)
-                        break;
+                    // The check and the report share a lock with Complete, so no tick lands after
+                    // Complete has reported 1.0.
+                    lock (_lock)
+                    {
+                        if (_CTS.IsCancellationRequested || progress >= 0.9)
+                            break;
 
-                    // Each tick covers one twentieth of the remaining distance. For example: 0.05,
-                    // 0.0975, 0.1426 and so on, so it passes 0.9 after 45 ticks, about 13.5
-                    // seconds at 300 ms per tick.
-                    var increase = (1.0 - progress) / 20;
+                        // Each tick covers one twentieth of the remaining distance. For example:
+                        // 0.05, 0.0975, 0.1426 and so on, so it passes 0.9 after 45 ticks, about
+                        // 13.5 seconds at 300 ms per tick.
+                        var increase = (1.0 - progress) / 20;
 
-                    progress += increase;
+                        progress += increase;
 
-                    _progressChangedAction?.Invoke(progress);
+                        _progressChangedAction?.Invoke(progress);
+                    }
                 }
             });
         }
 
         public void Complete()
         {
-            _CTS.Cancel();
-            _progressChangedAction?.Invoke(1.0);
+            lock (_lock)
+            {
+                _CTS.Cancel();
+                _progressChangedAction?.Invoke(1.0);
+            }
         }
 
         public void Failed()
