@@ -208,11 +208,11 @@ namespace Ixtelin.Installer.Core.Downloader
                     AllowTrailingCommas = true,
                 };
 
-                HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, manifestUrl);
+                using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, manifestUrl);
                 var client = _httpClientFactory.CreateClient();
                 // The cancellation token is not passed to the send, so only the body read below
                 // can be cancelled.
-                var responseMessage = await client.SendAsync(requestMessage);
+                using var responseMessage = await client.SendAsync(requestMessage);
                 if (responseMessage == null
                     || responseMessage.Content == null
                      || !responseMessage.IsSuccessStatusCode)
