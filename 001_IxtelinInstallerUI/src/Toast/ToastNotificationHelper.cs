@@ -83,12 +83,12 @@ namespace Ixtelin.Installer.UI.Toast
                     title = "Toast_Notification_Server_Unavailable_Title";
                     content = "Toast_Notification_Server_Unavailable_Message";
                     btnRetry = new ToastButton();
-                    btnRetry.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Retry_Button_Text", TextCases.Original));
+                    btnRetry.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Retry_Button_Text", TextCases.Original));
                     btnRetry.AddArgument(IxtelinInstallerToastActionType.NetworkRetry.ToString(), appInternalName);
                     btnRetry.SetBackgroundActivation();
 
                     btnClose = new ToastButton();
-                    btnClose.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Close_Button_Text", TextCases.Original));
+                    btnClose.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Cancel_Button_Text", TextCases.Original));
                     btnClose.AddArgument(IxtelinInstallerToastActionType.NetworkCancelInstall.ToString(), appInternalName);
                     btnClose.SetBackgroundActivation();
                     break;
@@ -96,12 +96,12 @@ namespace Ixtelin.Installer.UI.Toast
                     title = "Toast_Notification_Unknown_Error_Title";
                     content = "Toast_Notification_Unknown_Error_Message";
                     btnRetry = new ToastButton();
-                    btnRetry.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Retry_Button_Text", TextCases.Original));
+                    btnRetry.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Retry_Button_Text", TextCases.Original));
                     btnRetry.AddArgument(IxtelinInstallerToastActionType.UnknownRetry.ToString(), appInternalName);
                     btnRetry.SetBackgroundActivation();
 
                     btnClose = new ToastButton();
-                    btnClose.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Cancel_Button_Text", TextCases.Original));
+                    btnClose.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Close_Button_Text", TextCases.Original));
                     btnClose.AddArgument(IxtelinInstallerToastActionType.UnknownClose.ToString(), appInternalName);
                     btnClose.SetBackgroundActivation();
                     break;

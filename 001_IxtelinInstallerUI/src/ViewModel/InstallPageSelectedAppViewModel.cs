@@ -736,8 +736,15 @@ namespace Ixtelin.Installer.UI.ViewModel
                 if (isNetworkAvailable)
                 {
                     // Awaited, so the promotion popup is settled before the main install is
-                    // queued. Its return value is ignored.
-                    await ShowCrossPromotion(startupOptions.IsOfflineMode, startupOptions.IsUninstall);
+                    // queued. Its return value is ignored, and a failure skips the promotion only.
+                    try
+                    {
+                        await ShowCrossPromotion(startupOptions.IsOfflineMode, startupOptions.IsUninstall);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger?.LogWarning(ex, "ShowCrossPromotion failed.");
+                    }
                 }
 
                 // Not awaited. Errors raised inside the returned task are not seen by the catch
@@ -763,7 +770,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                             return;
                         }
 
-                        _logger?.LogInformation("chromaApp.AppTotalSize:{0}", chromaApp.AppTotalSize);
+                        _logger?.LogInformation("chromaApp.AppTotalSize:{0}", chromaApp?.AppTotalSize);
 
                         _installerHub.InstallAsync(Config.IxtelinChromaInternalName, false);
                     }
@@ -833,7 +840,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                             return;
                         }
 
-                        _logger?.LogInformation("chromaApp.AppTotalSize:{0}", chromaApp.AppTotalSize);
+                        _logger?.LogInformation("chromaApp.AppTotalSize:{0}", chromaApp?.AppTotalSize);
 
                         _installerHub.InstallAsync(Config.IxtelinChromaInternalName);
                     }
@@ -949,7 +956,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                     }
                     else
                     {
-                        SendBigData(IxtelinEventCategory.Uninstall, IxtelinEventAction.Uninstall_Bar_Most_Cancel_Click, IxtelinEventPromoteMethod.FirstSelected, _serverApp.AppInternalName);
                         SendBigData(IxtelinEventCategory.Uninstall, IxtelinEventAction.Uninstall_Bar_Most_Cancel_Click, IxtelinEventPromoteMethod.FirstSelected, _serverApp.AppInternalName);
                     }
 
@@ -1284,6 +1290,12 @@ namespace Ixtelin.Installer.UI.ViewModel
                 {
                     promoteApps.Remove(promo.Key);
                 }
+            }
+
+            // A promotion already declined in this session is not shown again.
+            if (promoteApps.Count == 0)
+            {
+                return false;
             }
 
             string promoteAppPublicName = promoteAppName;

@@ -230,11 +230,10 @@ namespace Ixtelin.Installer.UI.ViewModel
             }
 
             // Special logic for chroma, move chroma next to synapse 4
-            if (startupOptions.AppInternalName.ToLower() != Config.IxtelinChromaInternalName.ToLower())
+            if (startupOptions.AppInternalName?.ToLower() != Config.IxtelinChromaInternalName.ToLower())
             {
                 // Skipped when chroma itself is the startup app, so that it keeps its place at the
-                // front. This test throws if startupOptions.AppInternalName is null, even though
-                // the check above allows for it being empty.
+                // front.
                 if (orderedApps.Any(p => p.AppInternalName.ToLower() == Config.IxtelinSynapses4InternalName.ToLower()))
                 {
                     if (orderedApps.Any(p => p.AppInternalName.ToLower() == Config.IxtelinChromaInternalName.ToLower()))

@@ -114,7 +114,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                         key = "Install_Downloading";
                         break;
                     case InstallStatus.Installing:
-                        if (LocalApp.Version < ServerApp.GetVersion())
+                        if (ServerApp != null && LocalApp.Version < ServerApp.GetVersion())
                         {
                             key = "Uninstall_Status_Updating";
                         }

@@ -65,7 +65,7 @@ public sealed class InstalledPageViewModel:ObservableRecipient
     }
 
     /// <summary>
-    /// Paused apps count here, but CancelAll only cancels waiting or downloading ones.
+    /// Waiting, paused and downloading apps count here, as in CancelAll.
     /// </summary>
     public bool HasAnyCancelAvailableApps => IxtelinInstalledAppList!=null && IxtelinInstalledAppList.Any(p => 
         p.LocalApp != null && (IsWaitingStatus(p.LocalApp) || IsPauseStatus(p.LocalApp) || IsDownloadingStatus(p.LocalApp)));
@@ -123,16 +123,8 @@ public sealed class InstalledPageViewModel:ObservableRecipient
 
         installerHub.InstalledAppUpdated += InstallerHub_InstalledAppUpdated;
 
-        // A new handler is added on every activation and never removed, so repeated activations
-        // stack handlers.
-        ToastNotificationManagerCompat.OnActivated += toastArgs =>
-        {
-            ToastArguments.Parse(toastArgs.Argument);
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-            });
-
-        };
+        // Removed again in OnDeactivated, so repeated activations do not stack handlers.
+        ToastNotificationManagerCompat.OnActivated += ToastNotificationManagerCompat_OnActivated;
 
         // Items are activated only after loading, so items added while loading get IsActive from
         // AddInstalledApp instead.
@@ -165,6 +157,7 @@ public sealed class InstalledPageViewModel:ObservableRecipient
         installerHub.InstalledAppAdded -= InstallerHub_InstalledAppAdded;
         installerHub.AppInstalled -= InstallerHub_AppInstalled;
         installerHub.InstalledAppUpdated -= InstallerHub_InstalledAppUpdated;
+        ToastNotificationManagerCompat.OnActivated -= ToastNotificationManagerCompat_OnActivated;
 
         foreach (var ixtelinInstalledAppItem in this.IxtelinInstalledAppList)
         {
@@ -172,6 +165,15 @@ public sealed class InstalledPageViewModel:ObservableRecipient
         }
 
         base.IsActive = false;
+    }
+
+    private void ToastNotificationManagerCompat_OnActivated(ToastNotificationActivatedEventArgsCompat toastArgs)
+    {
+        ToastArguments.Parse(toastArgs.Argument);
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+        });
+
     }
 
     private void InstallerHub_AppInstallStatusChanged(object? sender, Core.Events.AppInstallStatusChangedArgs e)
@@ -182,10 +184,14 @@ public sealed class InstalledPageViewModel:ObservableRecipient
             return;
         }
 
-        foreach (var ixtelinInstalledAppItem in IxtelinInstalledAppList)
+        // The list is walked on the UI thread, where it changes.
+        uiDispatcher.BeginInvoke(() =>
         {
-            ixtelinInstalledAppItem.UpdateInstallStatus(e);
-        }
+            foreach (var ixtelinInstalledAppItem in IxtelinInstalledAppList)
+            {
+                ixtelinInstalledAppItem.UpdateInstallStatus(e);
+            }
+        });
 
         RefreshBindingPropertiesStatus();
     }
@@ -290,9 +296,9 @@ public sealed class InstalledPageViewModel:ObservableRecipient
         if(localApp == null)
             return;
 
-        // This duplicate check runs off the UI thread, so two concurrent adds of the same app can
-        // both pass it before either inserts.
-        if (IxtelinInstalledAppList.Any(p => p.LocalApp != null && p.LocalApp.InternalName == localApp.InternalName))
+        // The list is read on the UI thread, where it changes. The check is repeated there before
+        // the insert, because two concurrent adds of the same app can both pass it here.
+        if (await uiDispatcher.InvokeAsync(() => IxtelinInstalledAppList.Any(p => p.LocalApp != null && p.LocalApp.InternalName == localApp.InternalName)))
             return;
 
         var serverApps = await installerHub.GetServerAppsAsync(this.startupOptions, this.startupOptions.IsOfflineMode,
@@ -312,6 +318,9 @@ public sealed class InstalledPageViewModel:ObservableRecipient
         installedAppViewModel.LocalApp = localApp;
         await uiDispatcher.InvokeAsync(() =>
         {
+            if (IxtelinInstalledAppList.Any(p => p.LocalApp != null && p.LocalApp.InternalName == localApp.InternalName))
+                return;
+
             // Newly installed apps go to the top to keep the newest-first order without sorting
             // again.
             if (isNewInstalled)
@@ -389,7 +398,7 @@ public sealed class InstalledPageViewModel:ObservableRecipient
         {
             if (p.LocalApp != null)
             {
-                if (IsWaitingStatus(p.LocalApp) || IsDownloadingStatus(p.LocalApp))
+                if (IsWaitingStatus(p.LocalApp) || IsPauseStatus(p.LocalApp) || IsDownloadingStatus(p.LocalApp))
                 {
                     installerHub.Cancel(p.LocalApp.InternalName);
                 }
@@ -425,7 +434,7 @@ public sealed class InstalledPageViewModel:ObservableRecipient
 
         foreach (var p in IxtelinInstalledAppList.Where(p=>p.LocalApp!=null && p.LocalApp.Version<p.ServerApp.GetVersion()))
         {
-            installerHub.UpdateAsync(p.LocalApp!.InternalName);
+            installerHub.UpdateAsync(p.LocalApp!.InternalName).ContinueWith(t => log.LogError(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 

@@ -552,7 +552,14 @@ namespace Ixtelin.Installer.UI.ViewModel
                 }
                 else if (InstallStatusExtensions.IsPaused(installStaus))
                 {
-                    // No Need To Do Anything.
+                    try
+                    {
+                        _installerHub.Resume(appInternalName);
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.LogError(e, "Resume " + appInternalName + " failed.");
+                    }
                 }
                 else if (InstallStatusExtensions.IsDownloadFailed(installStaus) || InstallStatusExtensions.IsInstallFailed(installStaus))
                 {

@@ -122,8 +122,12 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
             {
                 // Fire-and-forget: the drop-down opens at once and the card appears only when the
                 // lookup finishes, so IsShowPromoCard can turn true after the drop-down is already
-                // visible.
-                _ = ShowPromoCard();
+                // visible. A failed lookup is logged and hides the card.
+                _ = ShowPromoCard().ContinueWith(t =>
+                {
+                    _logger.LogError(t.Exception!.ToString());
+                    IsShowPromoCard = false;
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             SetProperty(ref _isShowDropdown, value);
         }

@@ -268,14 +268,15 @@ namespace Ixtelin.Installer.UI.ViewModel
         private async Task GetLatestDetectManager()
         {
             bool isSuccess = false;
-            // The deadline is set once before the loop, so all retries share one time budget.
-            // After it passes, each retry fails at once with a cancelled token.
-            getLatestDetectManagerCTS.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimout));
 
             do
             {
                 try
                 {
+                    // Each try gets its own source and deadline, so a retry after a timeout can
+                    // still succeed.
+                    getLatestDetectManagerCTS = new CancellationTokenSource();
+                    getLatestDetectManagerCTS.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimout));
                     isSuccess = await installerHub.GetLatestDetectManagerAsync(getLatestDetectManagerCTS.Token, startupOptions.IsDMQa, startupOptions.IsDMStaging);
                     // Any return value ends the loop. A false result means no update, not an
                     // error, and does not show the popup.
@@ -341,7 +342,7 @@ namespace Ixtelin.Installer.UI.ViewModel
 
             lock (locker)
             {
-                if (deviceInfoList.Count == 0)
+                if (deviceInfoList.Count == 0 || isDeviceDetected == true || deviceDetectedEventTask.Task.Status == TaskStatus.RanToCompletion)
                 {
                     return;
                 }

@@ -884,12 +884,16 @@ namespace Ixtelin.Installer.UI.Language.Attached
             }
             else if (obj is HeaderedContentControl) // Can only contains one single child-element and One header.
             {
-                // Only a header that is a DependencyObject is walked. When there is one, the walk
-                // returns without visiting the control's Content.
+                // A header and a content that are DependencyObjects are both walked.
                 DependencyObject header = (obj as HeaderedContentControl).Header as DependencyObject;
                 if (header != null)
                 {
                     UpdateTree(header);
+                }
+                DependencyObject content = (obj as HeaderedContentControl).Content as DependencyObject;
+                if (content != null)
+                {
+                    UpdateTree(content);
                     return;
                 }
             }
