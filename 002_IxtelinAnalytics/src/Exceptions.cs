@@ -73,9 +73,8 @@ namespace Ixtelin.Analytics
         {
             get
             {
-                // Code is already an int, so the cast changes nothing; the message shows the
-                // server code, then the base message, then the description.
-                return $"Server code:{(int)Code}{Environment.NewLine}{base.Message}{Environment.NewLine}{Description}";
+                // The message shows the server code, then the base message, then the description.
+                return $"Server code:{Code}{Environment.NewLine}{base.Message}{Environment.NewLine}{Description}";
             }
         }
     }
