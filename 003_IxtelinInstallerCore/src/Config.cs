@@ -22,11 +22,11 @@ namespace Ixtelin.Installer.Core
         /// </summary>
         public static readonly string LwiRunningAppPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         /// <summary>
-        /// The fixed Windows installer folder. EndpointConfigFile2 below holds the same file name
+        /// The fixed Windows installer folder. AppEndpointConfigFile below holds the same file name
         /// next to the running app.
         /// </summary>
         public static readonly string EndpointConfigFile = Path.Combine(LwiRunningPath, "InstallerConfiguration.xml");
-        public static readonly string EndpointConfigFile2 = Path.Combine(LwiRunningAppPath, "InstallerConfiguration.xml");
+        public static readonly string AppEndpointConfigFile = Path.Combine(LwiRunningAppPath, "InstallerConfiguration.xml");
 
         private static readonly string rootPathForIxtelin = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ixtelin");
         private static readonly string rootPathForIxtelinLWI = Path.Combine(rootPathForIxtelin, "Installer2");

@@ -18,9 +18,9 @@ namespace Ixtelin.Installer.Core.Common
                 return "0 " + FormatSuffixes[0];
             }
             
-            var secondPow = (int)Math.Log(value, 1024.0);
-            var roundTwo = Math.Round(value / (decimal)(1L << (secondPow * 10)), 1);
-            return string.Format("{0} {1}", roundTwo, FormatSuffixes[secondPow]); 
+            var suffixIndex = (int)Math.Log(value, 1024.0);
+            var roundedValue = Math.Round(value / (decimal)(1L << (suffixIndex * 10)), 1);
+            return string.Format("{0} {1}", roundedValue, FormatSuffixes[suffixIndex]); 
         }
 
         public static bool TryParse(string sizeStr, out long bytes)

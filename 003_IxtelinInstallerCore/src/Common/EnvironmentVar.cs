@@ -12,7 +12,7 @@ namespace Ixtelin.Installer.Core.Common
 {
     public static class EnvironmentVar
     {
-        public static string SystemDriver = Path.GetPathRoot(Environment.SystemDirectory);
+        public static string SystemDrive = Path.GetPathRoot(Environment.SystemDirectory);
 
         public static string OSName
         {
@@ -52,7 +52,7 @@ namespace Ixtelin.Installer.Core.Common
             }
         }
 
-        public static int CpuArchtecture
+        public static int CpuArchitecture
         {
             get
             {
@@ -95,16 +95,16 @@ namespace Ixtelin.Installer.Core.Common
         /// <summary>
         /// Get the available space for targe partition, e.g. C:\
         /// </summary>
-        /// <param name="driverLetter"></param>
+        /// <param name="driveLetter"></param>
         /// <returns></returns>
-        public static long GetAvailableSpace(string driverLetter = "")
+        public static long GetAvailableSpace(string driveLetter = "")
         {
-            if (driverLetter == "")
+            if (driveLetter == "")
             {
-                driverLetter = EnvironmentVar.SystemDriver;
+                driveLetter = EnvironmentVar.SystemDrive;
             }
 
-            var drive = DriveInfo.GetDrives().FirstOrDefault(p => p.Name == driverLetter);
+            var drive = DriveInfo.GetDrives().FirstOrDefault(p => p.Name == driveLetter);
 
             if (drive == null)
             {

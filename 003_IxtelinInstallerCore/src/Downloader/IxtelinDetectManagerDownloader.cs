@@ -83,7 +83,7 @@ namespace Ixtelin.Installer.Core.Downloader
             return string.Empty;
         }
 
-        private async Task<IxtelinEndpoint?> GetEndpointHashAsync(IxtelinAnalytics? ra = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string preferredEpName = "prod", CancellationToken cancellationToken = default)
+        private async Task<IxtelinEndpoint?> GetEndpointHashAsync(IxtelinAnalytics? analytics = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string preferredEpName = "prod", CancellationToken cancellationToken = default)
         {
             var epName = preferredEpName;
             try
@@ -127,7 +127,7 @@ namespace Ixtelin.Installer.Core.Downloader
             catch (System.Exception ex)
             {
                 logger.LogError(ex.ToString());
-                ra?.SendDiagnosticsReportAsync(ex);
+                analytics?.SendDiagnosticsReportAsync(ex);
                 throw ex;
             }
         }

@@ -25,7 +25,7 @@ namespace Ixtelin.Installer.Core.Downloader
             this.cacheFolder = cacheFolder;
         }
 
-        public async Task<IxtelinDeviceInfo> DownloadAsync(CancellationToken cancellationToken, uint vid, uint ppid, uint eid, uint lid, bool isDeviceStaging)
+        public async Task<IxtelinDeviceInfo> DownloadAsync(CancellationToken cancellationToken, uint vid, uint pid, uint eid, uint lid, bool isDeviceStaging)
         {
             IxtelinDeviceInfo deviceInfo = new IxtelinDeviceInfo();
             isStaging = isDeviceStaging;
@@ -37,7 +37,7 @@ namespace Ixtelin.Installer.Core.Downloader
                     Directory.CreateDirectory(cacheFolder);
                 }
 
-                deviceInfo = await GetDeviceInfoAsync(cancellationToken, ppid, eid, lid);
+                deviceInfo = await GetDeviceInfoAsync(cancellationToken, pid, eid, lid);
 
                 if (string.IsNullOrEmpty(deviceInfo.DeviceImageUrl))
                 {
@@ -127,13 +127,13 @@ namespace Ixtelin.Installer.Core.Downloader
 
                     var result = await response.Content.ReadFromJsonAsync(typeof(IxtelinDeviceInfoRoot), options, cancellationToken).ConfigureAwait(false) as IxtelinDeviceInfoRoot;
 
-                    if (result == null || result.Data == null || result.Data.items.Count == 0)
+                    if (result == null || result.Data == null || result.Data.Items.Count == 0)
                     {
                         logger.LogInformation($"Empty response from {deviceInfoFullUrl}");
                         return deviceInfo;
                     }
 
-                    var deviceInfoTemp = result.Data.items.FirstOrDefault();
+                    var deviceInfoTemp = result.Data.Items.FirstOrDefault();
 
 
                     if (string.IsNullOrEmpty(deviceInfoTemp.DeviceImageUrl))

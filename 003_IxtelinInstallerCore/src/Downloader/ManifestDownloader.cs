@@ -29,7 +29,7 @@ namespace Ixtelin.Installer.Core.Downloader
         /// In staging mode the passed configuration object is changed in place, so any other holder
         /// of the same instance also sees the staging server roots.
         /// </summary>
-        public ManifestDownloader(InstallerConfiguration epConfig, IHttpClientFactory httpClientFactory, IxtelinAppStatDataDownloader _statDataDownloader, string cacheFolder, ILogger logger, bool isStaging = false, string? preferEndpointName = null)
+        public ManifestDownloader(InstallerConfiguration epConfig, IHttpClientFactory httpClientFactory, IxtelinAppStatDataDownloader statDataDownloader, string cacheFolder, ILogger logger, bool isStaging = false, string? preferEndpointName = null)
         {
             this.isStaging = isStaging;
             if (this.isStaging)
@@ -46,15 +46,15 @@ namespace Ixtelin.Installer.Core.Downloader
             _cacheFolder = cacheFolder;
             _httpClientFactory = httpClientFactory;
             _logger = logger;
-            this._statDataDownloader = _statDataDownloader;
+            _statDataDownloader = statDataDownloader;
         }
 
         /// <summary>
         /// Unlike the Try variants, this throws when no manifest or app list can be produced.
         /// </summary>
-        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics? ra = null, bool isOfflineMode = false, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
+        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics? analytics = null, bool isOfflineMode = false, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
         {
-            List<IxtelinServerApp> serverApps = (await GetManifestAsync(ra, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall))?.IxtelinServerApps;
+            List<IxtelinServerApp> serverApps = (await GetManifestAsync(analytics, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall))?.IxtelinServerApps;
             if (serverApps == null)
             {
                 throw new ApplicationException("GetManifestAsync return null.");
@@ -115,7 +115,7 @@ namespace Ixtelin.Installer.Core.Downloader
             return null;
         }
 
-        public async Task<IxtelinServerManifestData?> GetManifestAsync(IxtelinAnalytics? ra = null, bool isOfflineMode = false, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
+        public async Task<IxtelinServerManifestData?> GetManifestAsync(IxtelinAnalytics? analytics = null, bool isOfflineMode = false, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
         {
             // Once a web fetch succeeds, every later call returns that manifest regardless of the
             // arguments, including locale, endpoint or offline mode.
@@ -130,7 +130,7 @@ namespace Ixtelin.Installer.Core.Downloader
                 _logger.LogInformation("Try to retrieve the manifest from server.");
                 try
                 {
-                    IxtelinServerManifestData? manifestData = await GetManifestFromWebAsync(ra, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall).ConfigureAwait(false);
+                    IxtelinServerManifestData? manifestData = await GetManifestFromWebAsync(analytics, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall).ConfigureAwait(false);
                     // A null from the web (non-success status or empty data) or a thrown error
                     // falls through to the local cache.
                     if (manifestData != null)
@@ -175,7 +175,7 @@ namespace Ixtelin.Installer.Core.Downloader
         /// Endpoint priority is explicit name and hash first, then the configured discovery
         /// endpoint, then a live discovery query.
         /// </summary>
-        public async Task<IxtelinServerManifestData?> GetManifestFromWebAsync(IxtelinAnalytics? ra = null, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
+        public async Task<IxtelinServerManifestData?> GetManifestFromWebAsync(IxtelinAnalytics? analytics = null, string? epName = null, string? epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false)
         {
             IxtelinEndpoint endpoint;
             if (!string.IsNullOrEmpty(epName) && !string.IsNullOrEmpty(epHash))
@@ -188,14 +188,14 @@ namespace Ixtelin.Installer.Core.Downloader
             }
             else
             {
-                endpoint = await GetEndpointHashAsync(ra, isStaging, isBeta, betaTag).ConfigureAwait(false);
+                endpoint = await GetEndpointHashAsync(analytics, isStaging, isBeta, betaTag).ConfigureAwait(false);
             }
             var deviceInfo = IxtelinLaptopInfoHelper.GetDeviceInfo();
             // The argument order must match the placeholders in Config.ManifestUrl: server root,
             // hash, name, OS name, OS major version, CPU architecture, manufacturer, model, SKU,
             // locale.
             var manifestUrl = String.Format(Config.ManifestUrl, FixServerRoot(epConfig.ManifestServerRoot), endpoint.EndpointHash,
-                endpoint.EndpointName, EnvironmentVar.OSName, EnvironmentVar.OSMajorVersion, EnvironmentVar.CpuArchtecture, deviceInfo.Mfr, deviceInfo.Model, deviceInfo.SKU,
+                endpoint.EndpointName, EnvironmentVar.OSName, EnvironmentVar.OSMajorVersion, EnvironmentVar.CpuArchitecture, deviceInfo.Mfr, deviceInfo.Model, deviceInfo.SKU,
                 locale);
 
             _logger.LogInformation(manifestUrl);
@@ -312,7 +312,7 @@ namespace Ixtelin.Installer.Core.Downloader
         /// The default target endpoint is the one named "prod". In beta mode the beta tag is used
         /// as the endpoint name instead.
         /// </summary>
-        private async Task<IxtelinEndpoint> GetEndpointHashAsync(IxtelinAnalytics? ra = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string preferredEpName = "prod", CancellationToken cancellationToken = default)
+        private async Task<IxtelinEndpoint> GetEndpointHashAsync(IxtelinAnalytics? analytics = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string preferredEpName = "prod", CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(epConfig.DiscoveryServerRoot))
             {
@@ -377,7 +377,7 @@ namespace Ixtelin.Installer.Core.Downloader
             {
                 _logger.LogError(ex.ToString());
                 // The report is not awaited, so rethrowing does not wait for it to finish.
-                ra?.SendDiagnosticsReportAsync(ex);
+                analytics?.SendDiagnosticsReportAsync(ex);
                 throw ex;
             }
         }

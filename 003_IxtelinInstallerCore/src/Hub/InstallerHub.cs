@@ -504,10 +504,10 @@ namespace Ixtelin.Installer.Hub
             InstallJob failedJob;
             lock (_queueLock)
             {
-                var queuedJob = _jobs.FirstOrDefault(x => string.Equals(x.Item.AppIneternalName, job.Item.AppIneternalName, StringComparison.OrdinalIgnoreCase));
+                var queuedJob = _jobs.FirstOrDefault(x => string.Equals(x.Item.AppInternalName, job.Item.AppInternalName, StringComparison.OrdinalIgnoreCase));
                 if (queuedJob != null && !queuedJob.IsFailed)
                 {
-                    _logger.LogInformation($"{job.Item.AppIneternalName} is already queued.");
+                    _logger.LogInformation($"{job.Item.AppInternalName} is already queued.");
                     job.Item.Dispose();
                     return;
                 }
@@ -839,7 +839,7 @@ namespace Ixtelin.Installer.Hub
         {
             lock (_queueLock)
             {
-                return _jobs.Find(x => string.Equals(x.Item.AppIneternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
+                return _jobs.Find(x => string.Equals(x.Item.AppInternalName, appInternalName, StringComparison.OrdinalIgnoreCase));
             }
         }
 

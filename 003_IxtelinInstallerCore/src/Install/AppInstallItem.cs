@@ -49,7 +49,7 @@ namespace Ixtelin.Installer.Core.Install
         /// <summary>
         /// Prefers the server name, then the local name, and never returns null.
         /// </summary>
-        public string AppIneternalName
+        public string AppInternalName
         {
             get
             {
@@ -203,7 +203,7 @@ namespace Ixtelin.Installer.Core.Install
             double installProgressPercentage = 0;
             // An empty module list gives 0 here, but the loop then never runs, so that case never
             // divides by zero.
-            var cap = LocalApp.Modules.Count >= 1 ? 1D / LocalApp.Modules.Count : 0;
+            var moduleWeight = LocalApp.Modules.Count >= 1 ? 1D / LocalApp.Modules.Count : 0;
 
             foreach (var module in LocalApp.Modules)
             {
@@ -214,7 +214,7 @@ namespace Ixtelin.Installer.Core.Install
 
                 totalDownloadBytes += progress.TotalDownloadBytes;
                 downloadedBytes += progress.DownloadedBytes;
-                installProgressPercentage += progress.InstallProgressPercentage * cap;
+                installProgressPercentage += progress.InstallProgressPercentage * moduleWeight;
             }
 
             var appInstallProgress = LocalApp?.InstallProgress;
@@ -228,7 +228,7 @@ namespace Ixtelin.Installer.Core.Install
 
         public override string ToString()
         {
-            return AppIneternalName;
+            return AppInternalName;
         }
     }
 
@@ -426,9 +426,9 @@ namespace Ixtelin.Installer.Core.Install
                 if (match.Success)
                 {
                     var compareVersion = match.Groups["version"].Value;
-                    if (Version.TryParse(compareVersion, out var mv))
+                    if (Version.TryParse(compareVersion, out var fileVersion))
                     {
-                        if (mv >= saveVersion) continue;
+                        if (fileVersion >= saveVersion) continue;
                         // Files that cannot be deleted, for example because they are locked, are
                         // skipped silently so the rest of the cleanup still runs.
                         try

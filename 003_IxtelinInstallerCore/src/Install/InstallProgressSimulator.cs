@@ -11,12 +11,12 @@ namespace Ixtelin.Installer.Core.Install
     internal class InstallProgressSimulator: IDisposable
     {
         private readonly Action<double> _progressChangedAction;
-        private readonly CancellationTokenSource _CTS;
+        private readonly CancellationTokenSource _cts;
         private readonly object _lock = new object();
 
         public InstallProgressSimulator(Action<double> progressChangedAction)
         {
-            _CTS = new CancellationTokenSource();
+            _cts = new CancellationTokenSource();
             _progressChangedAction = progressChangedAction;
         }
 
@@ -46,7 +46,7 @@ namespace Ixtelin.Installer.Core.Install
                     // Complete has reported 1.0.
                     lock (_lock)
                     {
-                        if (_CTS.IsCancellationRequested || progress >= 0.9)
+                        if (_cts.IsCancellationRequested || progress >= 0.9)
                             break;
 
                         // Each tick covers one twentieth of the remaining distance. For example:
@@ -66,23 +66,23 @@ namespace Ixtelin.Installer.Core.Install
         {
             lock (_lock)
             {
-                _CTS.Cancel();
+                _cts.Cancel();
                 _progressChangedAction?.Invoke(1.0);
             }
         }
 
         public void Failed()
         {
-            _CTS.Cancel();
+            _cts.Cancel();
         }
 
         public void Dispose()
         {
-            if (!_CTS.IsCancellationRequested)
+            if (!_cts.IsCancellationRequested)
             {
-                _CTS.Cancel();
+                _cts.Cancel();
             }
-            _CTS.Dispose();
+            _cts.Dispose();
         }
     }
 }

@@ -133,12 +133,12 @@ namespace Ixtelin.Installer.Core.Install
                         // Add or update app modules
                         foreach (var module in app.Modules)
                         {
-                            var index2 = updatedRegistry.LocalAppModules.FindIndex((x) => x.ModuleInternalName == module.ModuleInternalName);
-                            if (index2 >= 0)
+                            var moduleIndex = updatedRegistry.LocalAppModules.FindIndex((x) => x.ModuleInternalName == module.ModuleInternalName);
+                            if (moduleIndex >= 0)
                             {
-                                if (updatedRegistry.LocalAppModules[index2].ModuleVersion != module.ModuleVersion)
+                                if (updatedRegistry.LocalAppModules[moduleIndex].ModuleVersion != module.ModuleVersion)
                                 {
-                                    updatedRegistry.LocalAppModules[index2] = module.Clone();
+                                    updatedRegistry.LocalAppModules[moduleIndex] = module.Clone();
                                 }
                             }
                             else
@@ -229,9 +229,9 @@ namespace Ixtelin.Installer.Core.Install
 
                                         // Runs after the app itself was removed, so the check only
                                         // counts other apps that reference the module.
-                                        var anySubPackages = registry.LocalSlimApps.Any(x => x.Modules?.Contains(moduleName) == true);
+                                        var isUsedByOtherApps = registry.LocalSlimApps.Any(x => x.Modules?.Contains(moduleName) == true);
 
-                                        if (!anySubPackages)
+                                        if (!isUsedByOtherApps)
                                         {
                                             registry.LocalAppModules.Remove(module);
                                         }
@@ -311,7 +311,7 @@ namespace Ixtelin.Installer.Core.Install
         /// </summary>
         public List<IxtelinLocalAppModule> GetModules()
         {
-            var apps = new List<IxtelinLocalAppModule>();
+            var modules = new List<IxtelinLocalAppModule>();
             lock (_lock)
             {
                 var dbRoot = _currentInstalledRegistry;
@@ -319,12 +319,12 @@ namespace Ixtelin.Installer.Core.Install
                 {
                     foreach (var module in dbRoot.LocalAppModules)
                     {
-                        apps.Add(module);
+                        modules.Add(module);
                     }
                 }
             }
 
-            return apps;
+            return modules;
         }
 
         public IxtelinLocalAppModule GetModule(string name)

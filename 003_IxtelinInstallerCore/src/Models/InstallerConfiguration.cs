@@ -39,7 +39,7 @@ namespace Ixtelin.Installer.Core.Models
         /// </summary>
         public static InstallerConfiguration Load()
         {
-            return Load(Config.EndpointConfigFile, Config.EndpointConfigFile2);
+            return Load(Config.EndpointConfigFile, Config.AppEndpointConfigFile);
         }
 
         /// <summary>

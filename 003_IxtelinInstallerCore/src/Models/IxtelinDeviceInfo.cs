@@ -22,7 +22,7 @@ namespace Ixtelin.Installer.Core.Models
     public class IxtelinDeviceInfoData
     {
         [JsonPropertyName("items")]
-        public List<IxtelinDeviceInfo> items { get; set; } = new List<IxtelinDeviceInfo>();
+        public List<IxtelinDeviceInfo> Items { get; set; } = new List<IxtelinDeviceInfo>();
     }
 
     public class IxtelinDeviceInfo
