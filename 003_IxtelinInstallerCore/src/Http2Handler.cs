@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,7 +12,7 @@ namespace Ixtelin.Installer.Core
         /// </summary>
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            request.Version = new System.Version("2.0");
+            request.Version = HttpVersion.Version20;
             return base.SendAsync(request, cancellationToken);
         }
     }

@@ -29,11 +29,11 @@ namespace Ixtelin.Installer.Core.Common
                 Version OSVersion = new Version(Regex.Match(RuntimeInformation.OSDescription, @"\d+(\.\d+)+").Value);
                 if (OSVersion.Major == 10 && OSVersion.Build < 22000)
                 {
-                    return 10.ToString();
+                    return "10";
                 }
                 else if (OSVersion.Major == 10 && OSVersion.Build >= 22000)
                 {
-                    return 11.ToString();
+                    return "11";
                 }
                 else if (OSVersion.Major == 6 && OSVersion.Minor == 3)
                 {
@@ -82,7 +82,7 @@ namespace Ixtelin.Installer.Core.Common
                         {
                             return CultureInfo.CurrentUICulture.Name;
                         }
-                        return preferLanguages[0].ToString();
+                        return preferLanguages[0];
                     }
                 }
                 else

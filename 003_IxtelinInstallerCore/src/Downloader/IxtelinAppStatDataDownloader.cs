@@ -24,9 +24,7 @@ namespace Ixtelin.Installer.Core.Downloader
             {
                 var client = httpClientFactory.CreateClient();
                 // A JSON null body becomes an empty stats object instead of null.
-                var response = await client.GetFromJsonAsync<IxtelinAppStatData>(Config.IxtelinAppStatUrl) ?? new IxtelinAppStatData();
-
-                return response;
+                return await client.GetFromJsonAsync<IxtelinAppStatData>(Config.IxtelinAppStatUrl) ?? new IxtelinAppStatData();
             }
             catch (Exception ex)
             {

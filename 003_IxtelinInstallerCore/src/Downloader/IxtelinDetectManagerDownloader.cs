@@ -101,11 +101,6 @@ namespace Ixtelin.Installer.Core.Downloader
                     url = string.Format(Config.DetectManagerServerFullUrl, FixServerRoot(Config.DetectManagerDiscoveryServerProduct), string.Empty);
                 }
                 logger.LogInformation("Try to get endpoint from: {0} for detect manager", url);
-                var options = new JsonSerializerOptions
-                {
-                    ReadCommentHandling = JsonCommentHandling.Skip,
-                    AllowTrailingCommas = true
-                };
                 var body = await httpClientFactory.CreateClient().GetStringAsync(url).ConfigureAwait(false);
                 var node = JsonNode.Parse(body);
                 var dataNode = node["data"];
@@ -159,11 +154,6 @@ namespace Ixtelin.Installer.Core.Downloader
                 }
 
                 logger.LogInformation("Try to get Detect Manager Manifest from: {0}", url);
-                var options = new JsonSerializerOptions
-                {
-                    ReadCommentHandling = JsonCommentHandling.Skip,
-                    AllowTrailingCommas = true
-                };
                 var body = await httpClientFactory.CreateClient().GetStringAsync(url).ConfigureAwait(false);
                 var version = JsonNode.Parse(body)["version"];
                 var downloadUrl = JsonNode.Parse(body)["download_url"];
@@ -175,8 +165,7 @@ namespace Ixtelin.Installer.Core.Downloader
                 }
                 else
                 {
-                    var urlPath = string.Format(Config.DetectManagerFileUrl, dmHostRoot, fileName);// for fileName
-                    targetDMUrl = urlPath;
+                    targetDMUrl = string.Format(Config.DetectManagerFileUrl, dmHostRoot, fileName);// for fileName
                 }
 
                 return new IxtelinDetectManager(version?.ToString() ?? string.Empty, targetDMUrl, fileName?.ToString() ?? string.Empty);
@@ -202,7 +191,7 @@ namespace Ixtelin.Installer.Core.Downloader
                     return false;
                 }
 
-                using var zipArchive = new System.IO.Compression.ZipArchive(File.OpenRead(source), System.IO.Compression.ZipArchiveMode.Read);
+                using var zipArchive = new ZipArchive(File.OpenRead(source), ZipArchiveMode.Read);
 
                 if (!overwrite)
                 {

@@ -125,7 +125,7 @@ namespace Ixtelin.Installer.Core.Downloader
                         return deviceInfo;
                     }
 
-                    var result = await response.Content.ReadFromJsonAsync(typeof(IxtelinDeviceInfoRoot), options, cancellationToken).ConfigureAwait(false) as IxtelinDeviceInfoRoot;
+                    var result = await response.Content.ReadFromJsonAsync<IxtelinDeviceInfoRoot>(options, cancellationToken).ConfigureAwait(false);
 
                     if (result == null || result.Data == null || result.Data.Items.Count == 0)
                     {

@@ -69,8 +69,7 @@ namespace Ixtelin.Installer.Core.Downloader
         {
             try
             {
-                List<IxtelinServerApp> serverApps = (await GetManifestAsync(null, false, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken))?.IxtelinServerApps;
-                return serverApps;
+                return (await GetManifestAsync(null, false, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken))?.IxtelinServerApps;
             }
             catch
             {
@@ -85,8 +84,7 @@ namespace Ixtelin.Installer.Core.Downloader
                 var manifest = await GetManifestAsync(null, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken).ConfigureAwait(false);
                 // Matching is case-insensitive, and the first app whose internal name matches
                 // wins.
-                var serverApps = manifest?.IxtelinServerApps?.Find(x => x.AppInternalName.ToLower() == appName.ToLower());
-                return serverApps;
+                return manifest?.IxtelinServerApps?.Find(x => x.AppInternalName.ToLower() == appName.ToLower());
             }
             catch
             {
@@ -107,7 +105,6 @@ namespace Ixtelin.Installer.Core.Downloader
                 {
                     return manifest.IxtelinServerApps
                         .Select(x => x.Modules?.Find(e => e.ModuleInternalName == moduleName))
-                        .Where(x => x != null)
                         .Where(x => x != null && Version.TryParse(x.ModuleVersion!, out var v) && v == version).FirstOrDefault();
                 }
             }
@@ -219,7 +216,7 @@ namespace Ixtelin.Installer.Core.Downloader
                 {
                     return null;
                 }
-                var manifest = await responseMessage.Content.ReadFromJsonAsync(typeof(IxtelinServerManifestRoot), options, cancellationToken).ConfigureAwait(false) as IxtelinServerManifestRoot;
+                var manifest = await responseMessage.Content.ReadFromJsonAsync<IxtelinServerManifestRoot>(options, cancellationToken).ConfigureAwait(false);
                 if (manifest == null || manifest.Data == null)
                 {
                     return null;
@@ -336,12 +333,6 @@ namespace Ixtelin.Installer.Core.Downloader
                 }
                 _logger.LogInformation("Try to get endpoint from: {0}", url);
 
-                var options = new JsonSerializerOptions
-                {
-                    ReadCommentHandling = JsonCommentHandling.Skip,
-                    AllowTrailingCommas = true,
-                };
-
                 List<IxtelinEndpoint>? endpoints = null;
                 {
                     var httpClient = _httpClientFactory.CreateClient();
@@ -384,7 +375,7 @@ namespace Ixtelin.Installer.Core.Downloader
 
         private string GetManifestCacheFilePath()
         {
-            return Path.Combine(_cacheFolder, "manifest.json");
+            return Path.Combine(_cacheFolder, Config.ManifestCacheFileName);
         }
 
         private static string FixServerRoot(string value)

@@ -159,9 +159,9 @@ namespace Ixtelin.Installer.Core.Install
             {
                 // Environment variables are expanded before URI parsing, so a path like
                 // %TEMP%\a.exe is parsed as a real path.
-                var workingDirectory =
+                var expandedPath =
                     Environment.ExpandEnvironmentVariables(path);
-                var shortcutPath = GetShortcut(workingDirectory, args, recentUser);
+                var shortcutPath = GetShortcut(expandedPath, args, recentUser);
 
                 // An empty result means the target could not be parsed as a URI. It is reported as
                 // a format error before anything is started.
@@ -170,7 +170,7 @@ namespace Ixtelin.Installer.Core.Install
 
                 // The process handle is not needed after start, so it is disposed at once.
                 // Explorer keeps running on its own.
-                var process = Process.Start(new ProcessStartInfo(@"explorer.exe", $"{@shortcutPath}") { UseShellExecute = false });
+                var process = Process.Start(new ProcessStartInfo(@"explorer.exe", shortcutPath) { UseShellExecute = false });
 
                 process?.Dispose();
             }
@@ -200,13 +200,12 @@ namespace Ixtelin.Installer.Core.Install
 
             try
             {
-                var escapedPath = path;
                 // The working directory is the folder that holds the target. Applications that
                 // load files by relative path then find them.
-                var proc = Process.Start(new ProcessStartInfo(escapedPath, $"{args}")
+                var proc = Process.Start(new ProcessStartInfo(path, args)
                 {
                     UseShellExecute = true,
-                    WorkingDirectory = Directory.GetParent(escapedPath).FullName
+                    WorkingDirectory = Directory.GetParent(path).FullName
                 });
 
                 proc?.Dispose();
@@ -235,8 +234,7 @@ namespace Ixtelin.Installer.Core.Install
 
                 // A random temp name keeps concurrent launches from overwriting each other's batch
                 // file.
-                string parent = Path.GetRandomFileName() + ".bat";
-                batFileName = Path.Combine(Path.GetTempPath(), parent);
+                batFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".bat");
                 using (TextWriter tw = new StreamWriter(batFileName))
                 {
                     logger?.LogDebug("arguments is empty");
@@ -403,10 +401,10 @@ namespace Ixtelin.Installer.Core.Install
         {
             // A target that is not a valid URI returns an empty string, and the caller treats that
             // as a format error.
-            if (!Uri.TryCreate(targetPath, UriKind.Absolute, out var uriSchemeResult))
+            if (!Uri.TryCreate(targetPath, UriKind.Absolute, out var targetUri))
                 return string.Empty;
 
-            if (uriSchemeResult.Scheme == Uri.UriSchemeFile || uriSchemeResult.Scheme == Uri.UriSchemeFtp)
+            if (targetUri.Scheme == Uri.UriSchemeFile || targetUri.Scheme == Uri.UriSchemeFtp)
             {
                 var targetExtension = Path.GetExtension(targetPath).Trim().ToLowerInvariant();
                 // The extension is trimmed and lower-cased, so ".LNK " also counts as a shortcut.

@@ -46,7 +46,7 @@ namespace Ixtelin.Installer.Core.Install
         {
             _dataFolder = dataFolder;
             _logger = logger;
-            _installedRegistryFilePath = Path.Combine(dataFolder, "installed.json");
+            _installedRegistryFilePath = Path.Combine(dataFolder, Config.InstalledRegistryFileName);
 
             // Created without initial ownership, so every use below must pair WaitOne with
             // ReleaseMutex on the same thread.
@@ -82,7 +82,7 @@ namespace Ixtelin.Installer.Core.Install
             List<IxtelinLocalApp> updatedApps = new List<IxtelinLocalApp>();
             // Takes in another process's write that our watcher has not reloaded yet, so the save
             // below does not overwrite it.
-            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, Config.InstalledRegistryFileName));
 
             lock (_lock)
             {
@@ -181,7 +181,7 @@ namespace Ixtelin.Installer.Core.Install
         public void RemoveApp(string name)
         {
             IxtelinLocalApp removedApp = null;
-            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, Config.InstalledRegistryFileName));
 
             lock (_lock)
             {
@@ -342,7 +342,7 @@ namespace Ixtelin.Installer.Core.Install
         public IxtelinLocalAppModule ScanModule(string name)
         {
             IxtelinLocalAppModule module;
-            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, "installed.json"));
+            Watcher_Changed(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, _dataFolder, Config.InstalledRegistryFileName));
             lock (_lock)
             {
                 module = _currentInstalledRegistry?.LocalAppModules?.FirstOrDefault((x) => x.ModuleInternalName == name);
@@ -460,7 +460,7 @@ namespace Ixtelin.Installer.Core.Install
             var removedApps = new List<IxtelinLocalApp>();
             var updatedApps = new List<IxtelinLocalApp>();
 
-            if (e.ChangeType == WatcherChangeTypes.Changed && Path.GetFileName(e.FullPath) == "installed.json")
+            if (e.ChangeType == WatcherChangeTypes.Changed && Path.GetFileName(e.FullPath) == Config.InstalledRegistryFileName)
             {
                 lock (_lock)
                 {
