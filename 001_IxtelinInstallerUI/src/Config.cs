@@ -15,7 +15,7 @@ namespace Ixtelin.Installer.UI
 
         public const string IxtelinLicensePageLink = "https://www.ixtelin.example/legal/license";
         public const string CustomerSupportUrl = "https://support.ixtelin.example";
-        public const string IxtelinFacbookUrl = "https://www.facebook.com/ixtelin";
+        public const string IxtelinFacebookUrl = "https://www.facebook.com/ixtelin";
         public const string IxtelinInstagramUrl = "https://www.instagram.com/ixtelin";
         public const string IxtelinThreadsUrl = "https://www.threads.net/@ixtelin";
         public const string IxtelinYoutubeUrl = "https://www.youtube.com/@ixtelin";
@@ -33,9 +33,9 @@ namespace Ixtelin.Installer.UI
         /// <summary>
         /// Time-outs in seconds.
         /// </summary>
-        public const int LoadServerManifestTimout = 30;
-        public const int LoadServerDetectManagerTimout = 30;
-        public const int LoadDeviceInfoTimout = 10;
+        public const int LoadServerManifestTimeout = 30;
+        public const int LoadServerDetectManagerTimeout = 30;
+        public const int LoadDeviceInfoTimeout = 10;
 
         private static readonly string ToastIconFolder = Path.Combine(AppContext.BaseDirectory, "Resources", "Images", "Toast");
         public static readonly string ToastIconForServerUnavailable = Path.Combine(ToastIconFolder, "toast_server_unavailable.png");

@@ -75,7 +75,7 @@ namespace Ixtelin.Installer.UI.Error
                 ErrorType = ErrorPopupType.YellowUnknownError,
                 ErrorTitle = LanguageService.GetText("Toast_Notification_Unknown_Error_Title"),
                 ErrorMessage1 = LanguageService.GetText("Popup_UnknownError_Message"),
-                ErrorMessageErorCode = $"(Error Code: {errorCode})",
+                ErrorMessageErrorCode = $"(Error Code: {errorCode})",
                 CancelButtonText = LanguageService.GetText("Common_Cancel"),
                 ContinueButtonText = LanguageService.GetText("Common_Retry")
             });

@@ -148,21 +148,21 @@ namespace Ixtelin.Installer.UI.IxtelinControls
         }
         #endregion
 
-        #region IsAutoAjustForEdge
-        public static readonly DependencyProperty IsAutoAjustForEdgeProperty =
-            DependencyProperty.RegisterAttached("IsAutoAjustForEdge", typeof(bool), typeof(Popup), new PropertyMetadata(true, IsAutoAjustForEdgeChanged));
+        #region IsAutoAdjustForEdge
+        public static readonly DependencyProperty IsAutoAdjustForEdgeProperty =
+            DependencyProperty.RegisterAttached("IsAutoAdjustForEdge", typeof(bool), typeof(Popup), new PropertyMetadata(true, IsAutoAdjustForEdgeChanged));
 
-        public static bool GetIsAutoAjustForEdge(DependencyObject obj)
+        public static bool GetIsAutoAdjustForEdge(DependencyObject obj)
         {
-            return (bool)obj.GetValue(IsAutoAjustForEdgeProperty);
+            return (bool)obj.GetValue(IsAutoAdjustForEdgeProperty);
         }
 
-        public static void SetIsAutoAjustForEdge(DependencyObject obj, bool value)
+        public static void SetIsAutoAdjustForEdge(DependencyObject obj, bool value)
         {
-            obj.SetValue(IsAutoAjustForEdgeProperty, value);
+            obj.SetValue(IsAutoAdjustForEdgeProperty, value);
         }
 
-        private static void IsAutoAjustForEdgeChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        private static void IsAutoAdjustForEdgeChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
             Invalid(obj);
         }

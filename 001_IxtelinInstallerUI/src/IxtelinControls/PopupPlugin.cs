@@ -153,7 +153,7 @@ namespace Ixtelin.Installer.UI.IxtelinControls
         }
 
         /// <summary>
-        /// Below the owner and centred on it; with IsAutoAjustForEdge, above it when there is no
+        /// Below the owner and centred on it; with IsAutoAdjustForEdge, above it when there is no
         /// room below.
         /// </summary>
         private CustomPopupPlacement[] PlacePopup(Size popupSize, Size targetSize, Point offset)
@@ -161,7 +161,7 @@ namespace Ixtelin.Installer.UI.IxtelinControls
             var x = (targetSize.Width - popupSize.Width) / 2 + Popup.GetLeftOffset(_owner);
             var top = Popup.GetTopOffset(_owner);
             var below = new CustomPopupPlacement(new Point(x, targetSize.Height + top), PopupPrimaryAxis.Horizontal);
-            if (!Popup.GetIsAutoAjustForEdge(_owner))
+            if (!Popup.GetIsAutoAdjustForEdge(_owner))
             {
                 return new[] { below };
             }

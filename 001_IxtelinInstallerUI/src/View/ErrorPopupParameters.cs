@@ -26,7 +26,7 @@ namespace Ixtelin.Installer.UI.View
 
         public string ErrorMessage2 { get; set; }
 
-        public string ErrorMessageErorCode { get; set; }
+        public string ErrorMessageErrorCode { get; set; }
 
         public string ErrorMessage3 { get; set; }
 

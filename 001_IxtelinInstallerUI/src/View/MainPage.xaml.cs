@@ -236,25 +236,25 @@ namespace Ixtelin.Installer.UI.View
             if (e.Page != null)
             {
                 var pageType = e.Page.GetType();
-                var matchedIndexes = NavTab.Items.Cast<IxtelinTabItem>()
+                var matchedItems = NavTab.Items.Cast<IxtelinTabItem>()
                     .Where(x => (x.Content as NavTabItemData)?.PageType == pageType)
                     .ToList();
 
                 IxtelinTabItem? selected = null;
-                if (matchedIndexes.Count == 1)
+                if (matchedItems.Count == 1)
                 {
-                    selected = matchedIndexes[0];
+                    selected = matchedItems[0];
                 }
-                else if (matchedIndexes.Count >= 2)
+                else if (matchedItems.Count >= 2)
                 {
                     // When several tabs share the page type, the tab whose parameter matches by
                     // reference wins.
-                    selected = matchedIndexes.FirstOrDefault(x => (x.Content as NavTabItemData)?.Parameter == e.Parameter);
+                    selected = matchedItems.FirstOrDefault(x => (x.Content as NavTabItemData)?.Parameter == e.Parameter);
                     if (selected == null)
                     {
                         // If none match and one of the candidates is already selected, the
                         // selection stays as it is. Otherwise the first candidate is chosen.
-                        selected = matchedIndexes.Cast<object>().Contains(NavTab.SelectedItem) ? null : matchedIndexes[0];
+                        selected = matchedItems.Cast<object>().Contains(NavTab.SelectedItem) ? null : matchedItems[0];
                     }
                 }
 

@@ -14,13 +14,11 @@ namespace Ixtelin.Installer.UI.View
         {
             InitializeComponent();
 
-            this.Loaded += ErrorPopupUserControl_Loaded;
+            this.Loaded += PopupCancelInstallationUserControl_Loaded;
         }
 
-        private void ErrorPopupUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void PopupCancelInstallationUserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            var parameters = DialogParameter as ErrorPopupParameters;
-            
         }
 
         /// <summary>

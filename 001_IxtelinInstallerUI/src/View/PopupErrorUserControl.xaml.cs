@@ -53,15 +53,11 @@ namespace Ixtelin.Installer.UI.View
                                            typeof(PopupErrorUserControl),
                                            new PropertyMetadata(new PropertyChangedCallback(ErrorMessage2_Changed)));
 
-        /// <summary>
-        /// Registered under the name "ErrorMessageErrorCdoe" while the CLR wrapper is
-        /// ErrorMessageErrorCode, so XAML bindings and styles must use the registered spelling.
-        /// </summary>
         public static readonly DependencyProperty ErrorMessageErrorCodeProperty =
-               DependencyProperty.Register("ErrorMessageErrorCdoe",
+               DependencyProperty.Register("ErrorMessageErrorCode",
                                            typeof(string),
                                            typeof(PopupErrorUserControl),
-                                           new PropertyMetadata(new PropertyChangedCallback(ErrorMessageErrorCdoe_Changed)));
+                                           new PropertyMetadata(new PropertyChangedCallback(ErrorMessageErrorCode_Changed)));
 
         public static readonly DependencyProperty ErrorMessage3Property =
                DependencyProperty.Register("ErrorMessage3",
@@ -106,7 +102,7 @@ namespace Ixtelin.Installer.UI.View
                 ErrorTitle = parameter.ErrorTitle;
                 ErrorMessage1 = parameter.ErrorMessage1;
                 ErrorMessage2 = parameter.ErrorMessage2;
-                ErrorMessageErrorCode = parameter.ErrorMessageErorCode;
+                ErrorMessageErrorCode = parameter.ErrorMessageErrorCode;
                 ErrorMessage3 = parameter.ErrorMessage3;
 
                 ErrorMessage4Key = parameter.ErrorMessage4Key;
@@ -280,7 +276,7 @@ namespace Ixtelin.Installer.UI.View
 
 
 
-        private static void ErrorMessageErrorCdoe_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void ErrorMessageErrorCode_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             (d as PopupErrorUserControl).OnErrorMessageErrorCodeChanged((string)e.OldValue, (string)e.NewValue);
 

@@ -14,7 +14,7 @@ namespace Ixtelin.Installer.UI.View
             InitializeComponent();
         }
 
-        private void concelBtn_Click(object sender, RoutedEventArgs e)
+        private void cancelBtn_Click(object sender, RoutedEventArgs e)
         {
             // Setting DialogResult requires ShowDialog; it becomes that call's return value, false
             // here and true for continue.

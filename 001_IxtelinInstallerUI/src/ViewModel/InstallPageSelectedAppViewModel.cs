@@ -1013,7 +1013,7 @@ namespace Ixtelin.Installer.UI.ViewModel
 
         public void StartFacebook()
         {
-            AppLaunchHelper.StartProcessOnOsLoginUserWithoutElevated(Config.IxtelinFacbookUrl);
+            AppLaunchHelper.StartProcessOnOsLoginUserWithoutElevated(Config.IxtelinFacebookUrl);
             SendSocialBigdata(IxtelinSocialPlatform.Facebook);
         }
 

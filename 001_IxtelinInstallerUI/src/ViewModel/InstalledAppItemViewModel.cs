@@ -987,7 +987,6 @@ namespace Ixtelin.Installer.UI.ViewModel
                 return false;
             }
 
-            long availableSpaceSpace = EnvironmentVar.GetAvailableSpace(string.Empty);
             long requiredSpace = ServerApp.AppTotalSize;
 
             return LocalApp != null && LocalApp.Version < ServerApp.GetVersion() && EnvironmentVar.IsDiskSpaceEnough(requiredSpace);

@@ -679,8 +679,8 @@ namespace Ixtelin.Installer.UI.ViewModel
             {
                 // Handlers are attached only while active and removed in OnDeactivated, so the hub
                 // does not keep an inactive item alive.
-                _installerHub.AppInstallStatusChanged += _installerHub_ProductInstallStatusChanged;
-                _installerHub.AppInstallProgressChanged += _installerHub_ProductInstallProgressChanged;
+                _installerHub.AppInstallStatusChanged += _installerHub_AppInstallStatusChanged;
+                _installerHub.AppInstallProgressChanged += _installerHub_AppInstallProgressChanged;
             }
             base.OnActivated();
         }
@@ -691,8 +691,8 @@ namespace Ixtelin.Installer.UI.ViewModel
         {
             if (_installerHub != null)
             {
-                _installerHub.AppInstallStatusChanged -= _installerHub_ProductInstallStatusChanged;
-                _installerHub.AppInstallProgressChanged -= _installerHub_ProductInstallProgressChanged;
+                _installerHub.AppInstallStatusChanged -= _installerHub_AppInstallStatusChanged;
+                _installerHub.AppInstallProgressChanged -= _installerHub_AppInstallProgressChanged;
             }
             base.OnDeactivated();
         }
@@ -700,7 +700,7 @@ namespace Ixtelin.Installer.UI.ViewModel
         /// <summary>
         /// Method to execute when program status changes.
         /// </summary>
-        private void _installerHub_ProductInstallStatusChanged(object sender, AppInstallStatusChangedArgs e)
+        private void _installerHub_AppInstallStatusChanged(object sender, AppInstallStatusChangedArgs e)
         {
             // Events from the hub carry every app, so only those for this product are handled;
             // they can come on any thread, so they are marshalled to the UI dispatcher captured in
@@ -718,7 +718,7 @@ namespace Ixtelin.Installer.UI.ViewModel
         /// <summary> 
         /// Method to execute when the program download/install progress changes.
         /// </summary>
-        private void _installerHub_ProductInstallProgressChanged(object sender, AppInstallProgressChangedArgs e)
+        private void _installerHub_AppInstallProgressChanged(object sender, AppInstallProgressChangedArgs e)
         {
             if (_localProduct != null && e.App.InternalName == _localProduct.InternalName)
             {

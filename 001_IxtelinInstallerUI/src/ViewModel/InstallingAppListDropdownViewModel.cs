@@ -187,10 +187,10 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
         // only track changes while active.
         _installerHub.InstalledAppRemoved += _installerHub_InstalledAppRemoved;
         _installerHub.InstalledAppUpdated += _installerHub_InstalledAppUpdated;
-        _installerHub.InstallingAppAdded += _installerHub_InstallingProductAdded;
-        _installerHub.InstallingAppRemoved += _installerHub_InstallingProductRemoved;
+        _installerHub.InstallingAppAdded += _installerHub_InstallingAppAdded;
+        _installerHub.InstallingAppRemoved += _installerHub_InstallingAppRemoved;
         _installerHub.AppInstalled += _installerHub_AppInstalled;
-        _installerHub.AppInstallStatusChanged += _installerHub_ProductInstallStatusChanged;
+        _installerHub.AppInstallStatusChanged += _installerHub_AppInstallStatusChanged;
 
         OnAllPropertyChanged();
 
@@ -267,10 +267,10 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
     {
         _installerHub.InstalledAppRemoved -= _installerHub_InstalledAppRemoved;
         _installerHub.InstalledAppUpdated -= _installerHub_InstalledAppUpdated;
-        _installerHub.InstallingAppAdded -= _installerHub_InstallingProductAdded;
-        _installerHub.InstallingAppRemoved -= _installerHub_InstallingProductRemoved;
+        _installerHub.InstallingAppAdded -= _installerHub_InstallingAppAdded;
+        _installerHub.InstallingAppRemoved -= _installerHub_InstallingAppRemoved;
         _installerHub.AppInstalled -= _installerHub_AppInstalled;
-        _installerHub.AppInstallStatusChanged -= _installerHub_ProductInstallStatusChanged;
+        _installerHub.AppInstallStatusChanged -= _installerHub_AppInstallStatusChanged;
 
         base.OnDeactivated();
     }
@@ -317,7 +317,7 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
         });
     }
 
-    private void _installerHub_InstallingProductAdded(object? sender, InstallingAppAddedArgs e)
+    private void _installerHub_InstallingAppAdded(object? sender, InstallingAppAddedArgs e)
     {
         _uiDispatcher.BeginInvoke(() =>
         {
@@ -347,7 +347,7 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
         });
     }
 
-    private void _installerHub_InstallingProductRemoved(object? sender, InstallingAppRemovedArgs e)
+    private void _installerHub_InstallingAppRemoved(object? sender, InstallingAppRemovedArgs e)
     {
         // Task is cancel
         _uiDispatcher.BeginInvoke(() =>
@@ -390,8 +390,8 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
                 // installed entry, so a single finished install shows only its own notice.
                 if (InstallingApps.Count == 0 && InstalledApps.Count > 1)
                 {
-                    string msg2 = LanguageService.GetText("Install_AllAppsHaveBeenInstalled");
-                    _transientNotificationService.Push(new SuccessIconControl(), msg2);
+                    string allInstalledMessage = LanguageService.GetText("Install_AllAppsHaveBeenInstalled");
+                    _transientNotificationService.Push(new SuccessIconControl(), allInstalledMessage);
                 }
             }
             // update
@@ -409,7 +409,7 @@ public class InstallingAppListDropdownViewModel : ObservableRecipient
         });
     }
 
-    private void _installerHub_ProductInstallStatusChanged(object? sender, AppInstallStatusChangedArgs e)
+    private void _installerHub_AppInstallStatusChanged(object? sender, AppInstallStatusChangedArgs e)
     {
         _uiDispatcher.BeginInvoke(() =>
         {

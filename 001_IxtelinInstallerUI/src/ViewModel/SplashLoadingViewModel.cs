@@ -58,13 +58,13 @@ namespace Ixtelin.Installer.UI.ViewModel
 
         private CancellationTokenSource getLatestDetectManagerCTS = new CancellationTokenSource();
 
-        private CancellationTokenSource deviceArrviedEventCTS = new CancellationTokenSource();
+        private CancellationTokenSource deviceArrivedEventCTS = new CancellationTokenSource();
 
         /// <summary>
         /// This timer starts when the view model is built, not when the page activates. It limits
         /// every GetDeviceInfoAsync call, and WaitForDeviceArrived also cancels it early.
         /// </summary>
-        private CancellationTokenSource getDetectManagerCTS = new CancellationTokenSource(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimout));
+        private CancellationTokenSource getDetectManagerCTS = new CancellationTokenSource(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimeout));
 
         public bool isDataLoaded = false;
 
@@ -190,7 +190,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                 {
 
                     CancellationTokenSource cts = new CancellationTokenSource();
-                    cts.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerManifestTimout));
+                    cts.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerManifestTimeout));
 
                     var task = installerHub.GetServerAppsAsync(startupOptions, isOfflineModeForUninstall, startupOptions.Culture, cts.Token);
                     var apps = await task;
@@ -251,7 +251,7 @@ namespace Ixtelin.Installer.UI.ViewModel
             try
             {
                 CancellationTokenSource scanCts = new CancellationTokenSource();
-                scanCts.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerManifestTimout));
+                scanCts.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerManifestTimeout));
 
                 await installerHub.ScanAsync(isOfflineModeForUninstall, startupOptions.Culture, scanCts.Token);
             }
@@ -276,7 +276,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                     // Each try gets its own source and deadline, so a retry after a timeout can
                     // still succeed.
                     getLatestDetectManagerCTS = new CancellationTokenSource();
-                    getLatestDetectManagerCTS.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimout));
+                    getLatestDetectManagerCTS.CancelAfter(TimeSpan.FromSeconds(Config.LoadServerDetectManagerTimeout));
                     isSuccess = await installerHub.GetLatestDetectManagerAsync(getLatestDetectManagerCTS.Token, startupOptions.IsDMQa, startupOptions.IsDMStaging);
                     // Any return value ends the loop. A false result means no update, not an
                     // error, and does not show the popup.
@@ -366,7 +366,7 @@ namespace Ixtelin.Installer.UI.ViewModel
                 
 
                 // TrySetResult is used because the wait may already have been cancelled through
-                // deviceArrviedEventCTS.
+                // deviceArrivedEventCTS.
                 deviceDetectedEventTask.TrySetResult(0);         
                 installerHub.IxtelinDeviceConnected -= InstallerHub_IxtelinDeviceConnected;
 
@@ -374,7 +374,7 @@ namespace Ixtelin.Installer.UI.ViewModel
         }
 
         /// <summary>
-        /// This ends when a device completes the wait or after Config.LoadDeviceInfoTimout seconds.
+        /// This ends when a device completes the wait or after Config.LoadDeviceInfoTimeout seconds.
         /// For example, 30 means 30 000 ms. On timeout, deviceInfo can still be null.
         /// </summary>
         private async Task WaitForDeviceArrived()
@@ -383,12 +383,12 @@ namespace Ixtelin.Installer.UI.ViewModel
 
             try
             {
-                //这里监控deviceArrviedEventCTS是因为InstallerHub_IxtelinDeviceConnected事件可能一直没有下发，需要取消这个Task的执行
-                deviceArrviedEventCTS.Token.Register(() =>
+                //这里监控deviceArrivedEventCTS是因为InstallerHub_IxtelinDeviceConnected事件可能一直没有下发，需要取消这个Task的执行
+                deviceArrivedEventCTS.Token.Register(() =>
                 {
                     deviceDetectedEventTask.TrySetCanceled();
                 });
-                Task timeOutTask = Task.Delay(Config.LoadDeviceInfoTimout * 1000);
+                Task timeOutTask = Task.Delay(Config.LoadDeviceInfoTimeout * 1000);
                 // WhenAny does not throw when the completion source is cancelled, so a cancelled
                 // wait also continues normally from here.
                 await Task.WhenAny(timeOutTask, deviceDetectedEventTask.Task);

@@ -351,17 +351,17 @@ namespace Ixtelin.Installer.UI.Language.Attached
 
         #region IsLanguageChangingListener
         /// <summary>
-        /// IsIsLanguageChangingListenerEnabled依赖属性。
+        /// IsLanguageChangingListenerEnabled依赖属性。
         /// </summary>
-        public static readonly DependencyProperty IsIsLanguageChangingListenerEnabledProperty =
-            DependencyProperty.RegisterAttached("IsLanguageChangingListenerEnabled", typeof(bool), typeof(Text), new PropertyMetadata(true, IsIsLanguageChangingListenerEnabledChanged));
+        public static readonly DependencyProperty IsLanguageChangingListenerEnabledProperty =
+            DependencyProperty.RegisterAttached("IsLanguageChangingListenerEnabled", typeof(bool), typeof(Text), new PropertyMetadata(true, IsLanguageChangingListenerEnabledChanged));
 
         /// <summary>
         /// 获取启用“语言改变监听器”。
         /// </summary>
         public static bool GetIsLanguageChangingListenerEnabled(DependencyObject obj)
         {
-            return (bool)obj.GetValue(IsIsLanguageChangingListenerEnabledProperty);
+            return (bool)obj.GetValue(IsLanguageChangingListenerEnabledProperty);
         }
 
         /// <summary>
@@ -369,13 +369,13 @@ namespace Ixtelin.Installer.UI.Language.Attached
         /// </summary>
         public static void SetIsLanguageChangingListenerEnabled(DependencyObject obj, bool value)
         {
-            obj.SetValue(IsIsLanguageChangingListenerEnabledProperty, value);
+            obj.SetValue(IsLanguageChangingListenerEnabledProperty, value);
         }
 
         /// <summary>
         /// IsLanguageChangingListener属性被修改。
         /// </summary>
-        private static void IsIsLanguageChangingListenerEnabledChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        private static void IsLanguageChangingListenerEnabledChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
 
         }

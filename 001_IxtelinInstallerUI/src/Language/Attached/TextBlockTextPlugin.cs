@@ -102,29 +102,29 @@ namespace Ixtelin.Installer.UI.Language.Attached
                 return;
             }
 
-            string actuallyText = text;
+            string actualText = text;
 
-            if (string.IsNullOrEmpty(actuallyText) && !string.IsNullOrEmpty(textKey))
+            if (string.IsNullOrEmpty(actualText) && !string.IsNullOrEmpty(textKey))
             {
                 if (LanguageService.IsInitialized || !DesignerHelper.IsDesignMode)
                 {
                     // Case is left as the original here. The inherited TextCase is read above but
                     // is not applied in the steps shown.
-                    actuallyText = LanguageService.GetText(textKey, TextCases.Original);
-                    if (string.IsNullOrEmpty(actuallyText) && DesignerHelper.IsDesignMode)
+                    actualText = LanguageService.GetText(textKey, TextCases.Original);
+                    if (string.IsNullOrEmpty(actualText) && DesignerHelper.IsDesignMode)
                     {
                         // In the designer a missing translation shows the key itself, so the
                         // layout still shows something.
-                        actuallyText = textKey;
+                        actualText = textKey;
                     }
                 }
                 else
                 {
-                    actuallyText = textKey;
+                    actualText = textKey;
                 }
             }
 
-            if (string.IsNullOrEmpty(actuallyText))
+            if (string.IsNullOrEmpty(actualText))
             {
                 return;
             }
@@ -136,7 +136,7 @@ namespace Ixtelin.Installer.UI.Language.Attached
                 // TextBlock rebuilds it whenever anything changes.
                 Text.SetIsLanguageChangingListenerEnabled(run, false);
                 Text.SetIsParameterCalculationEnabled(run, false);
-                Text.SetText(run, actuallyText);
+                Text.SetText(run, actualText);
                 inlines.Add(run);
                 Text.Update(run);
 
@@ -161,10 +161,10 @@ namespace Ixtelin.Installer.UI.Language.Attached
             {
                 // The plural form is chosen before placeholders are parsed, so each plural variant
                 // may contain its own placeholders.
-                actuallyText = TextHelper.ExtractCountText(actuallyText, pluralCount.Value);
+                actualText = TextHelper.ExtractCountText(actualText, pluralCount.Value);
             }
 
-            TextHelper.AnalyzeFormatString(actuallyText, (isParam, paramName, intParamName, partText) =>
+            TextHelper.AnalyzeFormatString(actualText, (isParam, paramName, intParamName, partText) =>
             {
                 if (isParam)
                 {
