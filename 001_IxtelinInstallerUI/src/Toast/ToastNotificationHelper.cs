@@ -134,8 +134,8 @@ namespace Ixtelin.Installer.UI.Toast
                 {
                     new ToastContentBuilder().AddArgument("action", "viewConversation")
                     .SetToastScenario(ToastScenario.Reminder).SetToastDuration(ToastDuration.Short)
-                    .AddAppLogoOverride(toastAppLogoUri, default(ToastGenericAppLogoCrop), default(string), default(bool?))
-                    .AddText(toastTitle, default(AdaptiveTextStyle?), default(bool?), default(int?), default(int?), default(AdaptiveTextAlign?), default(string))
+                    .AddAppLogoOverride(toastAppLogoUri, ToastGenericAppLogoCrop.Default)
+                    .AddText(toastTitle)
                     .AddAttributionText(toastContent)
                     .AddButton(btnRetry).AddButton(btnClose)
                     .Show();
@@ -144,8 +144,8 @@ namespace Ixtelin.Installer.UI.Toast
                 {
                     new ToastContentBuilder().AddArgument("action", "viewConversation")
                     .SetToastScenario(ToastScenario.Default).SetToastDuration(ToastDuration.Short)
-                    .AddAppLogoOverride(toastAppLogoUri, default(ToastGenericAppLogoCrop), default(string), default(bool?))
-                    .AddText(toastTitle, default(AdaptiveTextStyle?), default(bool?), default(int?), default(int?), default(AdaptiveTextAlign?), default(string))
+                    .AddAppLogoOverride(toastAppLogoUri, ToastGenericAppLogoCrop.Default)
+                    .AddText(toastTitle)
                     .AddAttributionText(toastContent)
                     .Show();
                 }
